@@ -1,0 +1,131 @@
+using System.Linq;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using GarlaTix.Shared;
+
+namespace GarlaTix.ControlPlane;
+
+public static partial class ControlPlaneHost
+{
+    sealed partial class EndpointHandlers
+    {
+        internal Microsoft.AspNetCore.Http.IResult SaveSettings(Microsoft.AspNetCore.Http.HttpContext ctx, GarlaTix.ControlPlane.ControlPlaneHost.SettingsRequest req)
+        {
+            if (!IsAdmin(ctx)) return GarlaTix.ControlPlane.ControlPlaneHost.NeedAdmin(ctx);
+            if (!string.IsNullOrWhiteSpace(req.PublicHost)) store.SetSetting("public_host", req.PublicHost.Trim());
+            if (!string.IsNullOrWhiteSpace(req.ApiPort)) store.SetSetting("api_port", req.ApiPort.Trim());
+            if (req.Announce is not null) store.SetSetting("announce", req.Announce);
+            if (req.RelayHost is not null) store.SetSetting("relay_host", req.RelayHost.Trim());
+            if (!string.IsNullOrWhiteSpace(req.TunGateway)) store.SetSetting("tun_gateway", req.TunGateway.Trim());
+            if (!string.IsNullOrWhiteSpace(req.TunPrefix)) store.SetSetting("tun_prefix", req.TunPrefix.Trim());
+            return Results.Json(new { ok = true,
+                publicHost = store.GetSetting("public_host", "host.example"),
+                apiPort = store.GetSetting("api_port", "5080"),
+                announce = store.GetSetting("announce", ""),
+                relayHost = store.GetSetting("relay_host", ""),
+                tunGateway = store.GetSetting("tun_gateway", "10.66.0.1"),
+                tunPrefix = store.GetSetting("tun_prefix", "10.66.0.") });
+        }
+
+        internal Microsoft.AspNetCore.Http.IResult GetPublicSettings()
+        {
+            var ph = store.GetSetting("public_host", "host.example");
+            var ap = store.GetSetting("api_port", "5080");
+            return Results.Json(new { publicHost = ph, apiPort = ap,
+                announce = store.GetSetting("announce", "") });
+        }
+
+        internal Microsoft.AspNetCore.Http.IResult GetGameRules()
+        {
+            var raw = store.GetSetting("games_json", "");
+            if (string.IsNullOrWhiteSpace(raw))
+                return Results.Json(new GameRulesResponse(0, Array.Empty<GameRule>()));
+            try { return Results.Json(JsonSerializer.Deserialize<GameRulesResponse>(raw) ?? new GameRulesResponse(0, Array.Empty<GameRule>())); }
+            catch { return Results.Json(new GameRulesResponse(0, Array.Empty<GameRule>())); }
+        }
+
+        internal Microsoft.AspNetCore.Http.IResult SaveGameRules(Microsoft.AspNetCore.Http.HttpContext ctx, GarlaTix.Shared.GameRulesResponse req)
+        {
+            if (!IsAdmin(ctx)) return GarlaTix.ControlPlane.ControlPlaneHost.NeedAdmin(ctx);
+            var ver = req.Ver <= 0 ? (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds() : req.Ver;
+            var fixedResp = new GameRulesResponse(ver, req.Games ?? Array.Empty<GameRule>());
+            store.SetSetting("games_json", JsonSerializer.Serialize(fixedResp));
+            return Results.Json(new { ok = true, ver, count = fixedResp.Games.Length });
+        }
+
+          internal async System.Threading.Tasks.Task WatchCertificateExpiry()
+        {
+            var warned = new System.Collections.Generic.HashSet<int>();
+            while (true)
+            {
+                try
+                {
+                    var certPath = Environment.GetEnvironmentVariable("GARLATIX_TLS_CERT");
+                    var keyPath = Environment.GetEnvironmentVariable("GARLATIX_TLS_KEY");
+                    if (!string.IsNullOrWhiteSpace(certPath) && !string.IsNullOrWhiteSpace(keyPath)
+                        && System.IO.File.Exists(certPath) && System.IO.File.Exists(keyPath))
+                    {
+                        using var cert = System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile(certPath, keyPath);
+                        var days = (int)Math.Floor((cert.NotAfter.ToUniversalTime() - DateTime.UtcNow).TotalDays);
+                        foreach (var threshold in new[] { 30, 14, 7, 3 })
+                        {
+                            if (days <= threshold && !warned.Contains(threshold))
+                            {
+                                warned.Add(threshold);
+                                Console.WriteLine($"[证书] 仅剩 {days} 天到期（{cert.NotAfter:yyyy-MM-dd}），请尽快续期并替换 {System.IO.Path.GetFileName(certPath)} / {System.IO.Path.GetFileName(keyPath)}");
+                                store.SetSetting($"cert_warn_{threshold}", DateTime.UtcNow.ToString("yyyy-MM-dd"));
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex) { Console.WriteLine("[证书] 检查失败：" + ex.Message); }
+                try { await System.Threading.Tasks.Task.Delay(TimeSpan.FromHours(24)); } catch { break; }
+            }
+        }
+
+        internal async Task<Microsoft.AspNetCore.Http.IResult> GetOrderStatus(string no)
+        {
+            var o = store.GetOrder(no);
+            if (o is null) return Results.Json(new { ok = false, msg = "订单不存在" }, statusCode: 404);
+            if (o.Status == "pending" && wx.Enabled)
+            {
+                try
+                {
+                    var (paid, st, txn, err) = await wx.QueryAsync(no);
+                    if (paid && store.MarkPaid(no, txn, "wechat"))
+                    {
+                        var o2 = store.GetOrder(no);
+                        if (o2 is not null && !string.IsNullOrEmpty(o2.Username) && store.GetUser(o2.Username) is not null)
+                        {
+                            store.DeliverDays(no, o2.Username, o2.Days);
+                            var uOK = store.GetUser(o2.Username);
+                            Console.WriteLine($"[pay] 订单 {no} 已到账：+{o2.Days} 天 → {o2.Username}，到期 {DateTimeOffset.FromUnixTimeSeconds(uOK!.Expire).ToLocalTime():yyyy-MM-dd}");
+                        }
+                        else
+                        {
+                            store.DeliverCard(no, o2?.Days ?? 0);
+                        }
+                        o = store.GetOrder(no);
+                    }
+                    else if (st.Length > 0 && st != "NOTPAY" && st != "USERPAYING")
+                        Console.WriteLine($"[pay] 查单 {no} 状态={st} {(err.Length > 0 ? "err=" + err : "")}");
+                }
+                catch (Exception ex) { Console.WriteLine("[pay] 查单异常：" + ex.Message); }
+            }
+            var user = o?.Username;
+            return Results.Json(new
+            {
+                ok = true,
+                status = o?.Status ?? "pending",
+                card = o?.Card,
+                amount = ((o?.AmountFen ?? 0L) / 100.0).ToString("0.00"),
+                days = o?.Days ?? 0,
+                username = o?.Username,
+                expire = !string.IsNullOrEmpty(user) ? store.GetUser(user)?.Expire : null
+            });
+        }
+    }
+}
