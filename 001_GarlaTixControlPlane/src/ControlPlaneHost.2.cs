@@ -26,5 +26,4 @@ public static partial class ControlPlaneHost
     public sealed record WebTokenRequest(string Token);
     public sealed record NodeEndpointRequest(string Endpoint);
     public sealed record RechargeRequest(string Token, string Card, string Username, string Password);
-    public sealed record ChangePasswordRequest(string Token, string OldPassword, string NewPassword);
 }

@@ -10,7 +10,7 @@ namespace GarlaTix.ControlPlane;
 
 public static partial class ControlPlaneHost
 {
-    sealed partial class EndpointHandlers
+    sealed partial class HostContext
     {
         internal Microsoft.AspNetCore.Http.IResult SaveSettings(Microsoft.AspNetCore.Http.HttpContext ctx, GarlaTix.ControlPlane.ControlPlaneHost.SettingsRequest req)
         {

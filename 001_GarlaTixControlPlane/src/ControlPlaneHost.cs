@@ -202,6 +202,4 @@ public static partial class ControlPlaneHost
         string NodeId, string TunIp, string Note);
 
     public sealed record AddDaysRequest(int Days);
-
-    public sealed partial record RegisterRequest(string Username, string Password, string Card);
 }

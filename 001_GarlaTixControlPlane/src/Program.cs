@@ -218,6 +218,59 @@ public static partial class ControlPlaneHost
 
         IResult Health() => Results.Json(new { ok = true, time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), tls = tlsEnabled });
 
-        return builder.Build();
+        var store = new Store(ResolvePathSetting("GARLATIX_DB", Path.Combine(AppContext.BaseDirectory, "appsettings.json"), "DbPath") is { Length: > 0 } dbPath
+            ? dbPath : Path.Combine(AppContext.BaseDirectory, "garlatix.db"));
+        // 管理后台账号：GARLATIX_ADMIN_USER（默认 admin）/ GARLATIX_ADMIN_PASSWORD；未设密码则后台无法登录。
+        var adminPassword = Environment.GetEnvironmentVariable("GARLATIX_ADMIN_PASSWORD");
+        var (adminSalt, adminHash) = string.IsNullOrEmpty(adminPassword) ? ("", "") : Store.HashPassword(adminPassword);
+        var relay = new RelayHost(adminKey, Console.WriteLine, nodeKey);
+        var h = new HostContext
+        {
+            store = store, wx = new WxPay(), relay = relay, secret = secret,
+            products = new() { ["trial"] = ("体验卡", 1, 990), ["month"] = ("月卡", 30, 9900), ["quarter"] = ("季卡", 90, 19900) },
+            adminSessions = adminSessions, loginFails = loginFails,
+            adminUser = Environment.GetEnvironmentVariable("GARLATIX_ADMIN_USER") is { Length: > 0 } au ? au : "admin",
+            adminSalt = adminSalt, adminHash = adminHash,
+            isAdmin = IsAdmin, isNode = IsNode, codeFromToken = CodeFromToken, createAdminSession = CreateAdminSession,
+            isLoginLocked = IsLoginLocked, recordLoginFail = RecordLoginFail,
+        };
+
+        var app = builder.Build();
+        app.UseWebSockets();
+        app.MapGet("/api/health", Health);
+        app.MapGet("/api/cidr", h.Cidr);
+        app.MapGet("/api/games", h.GetGameRules);
+        app.MapPost("/admin/games", h.SaveGameRules);
+        app.MapGet("/api/settings", h.GetPublicSettings);
+        app.MapPost("/admin/settings", h.SaveSettings);
+        app.MapPost("/api/node/relay", h.ReportRelay);
+        relay.Map(app);
+        app.MapGet("/api/pay/products", h.ListProducts);
+        app.MapPost("/api/pay/create", h.CreatePay);
+        app.MapGet("/api/pay/qr", h.PayQr);
+        app.MapGet("/api/pay/order/{no}", h.GetOrderStatus);
+        app.MapGet("/admin", AdminPage);
+        app.MapPost("/admin/login", h.Login);
+        app.MapPost("/admin/logout", h.Logout);
+        app.MapGet("/admin/me", h.Me);
+        app.MapGet("/admin/cards", h.ListCards);
+        app.MapPost("/admin/cards", h.UpsertCard);
+        app.MapDelete("/admin/cards/{card}", h.DeleteCard);
+        app.MapGet("/admin/users", h.ListUsers);
+        app.MapPost("/admin/users", h.UpsertUser);
+        app.MapPost("/admin/users/{username}/days", h.AddUserDays);
+        app.MapPost("/admin/users/{username}/unbind", h.UnbindUser);
+        app.MapDelete("/admin/users/{username}", h.DeleteUser);
+        app.MapGet("/admin/nodes", h.ListNodes);
+        app.MapPost("/admin/nodes", h.UpsertNode);
+        app.MapDelete("/admin/nodes/{id}", h.DeleteNode);
+        app.MapPost("/admin/nodes/{id}/command", h.NodeCommand);
+        app.MapPost("/admin/nodes/{id}/limit", h.SetNodeLimit);
+        app.MapPost("/admin/cidr", h.PublishCidr);
+        app.MapGet("/admin/sessions", h.LiveSessions);
+        app.MapGet("/admin/client-versions", h.ClientVersions);
+        app.MapGet("/admin/relay", h.RelayStatus);
+        _ = h.WatchCertificateExpiry();
+        return app;
     }
 }

@@ -137,3 +137,16 @@ public static class Protocol
         return buffer;
     }
 }
+
+/// <summary>
+/// Packet types as they arrive at the client; HelloEcdh is the node's answer to an ECDH hello.
+/// </summary>
+public enum MsgType : byte
+{
+    Hello = Protocol.Hello,
+    HelloAck = Protocol.HelloOk,
+    Data = Protocol.Data,
+    KeepAlive = Protocol.KeepAlive,
+    Error = Protocol.Error,
+    HelloEcdh = Protocol.HelloOkEcdh,
+}

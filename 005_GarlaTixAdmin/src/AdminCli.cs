@@ -99,7 +99,7 @@ public static class AdminCli
                     // 1000 to 9998. With prefix K-2611 a code looks like K-2611-4821-1307.
                     var cardId = $"{prefix}-{RandomNumberGenerator.GetInt32(1000, 9999)}-{RandomNumberGenerator.GetInt32(1000, 9999)}";
                     var tunIp = $"{parts[0]}.{parts[1]}.{parts[2]}.{baseLast + i}";
-                    var resp = await _http.PostAsJsonAsync("/admin/cards", new { card = cardId, expireAt = expire, days = 1, nodeId = node, tunIp, note });
+                    var resp = await _http.PostAsJsonAsync("/admin/cards", new { card = cardId, expire, days = 1, nodeId = node, tunIp, note });
                     var text = await resp.Content.ReadAsStringAsync();
                     // A failed POST prints the server's body and the loop goes on, so the batch
                     // still returns 0 when some codes were not created.

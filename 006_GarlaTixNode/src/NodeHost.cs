@@ -38,7 +38,7 @@ public static class NodeHost
             ? JsonSerializer.Deserialize<NodeConfig>(File.ReadAllText(cfgPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             : new NodeConfig(
                 "node-1", "http://127.0.0.1:5080", 51820, "闪连节点服务端",
-                "10.66.0.1", "255.255.255.0", 1380, false);
+                "10.66.0.1", "255.255.255.0", 1380, false, false);
         if (noTun) cfg = cfg with { NoTun = true };
         if (relayUrl is not null) cfg = cfg with { RelayUrl = relayUrl, RelayKey = relayKey ?? "" };
 

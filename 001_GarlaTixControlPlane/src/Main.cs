@@ -1,0 +1,1 @@
+GarlaTix.ControlPlane.ControlPlaneHost.Build(args).Run();

@@ -1,0 +1,1 @@
+return await GarlaTix.Client.ClientCli.RunAsync(args);

@@ -1,0 +1,1 @@
+return await GarlaTix.Admin.AdminCli.RunAsync(args);

@@ -1,0 +1,1 @@
+return await GarlaTix.Node.NodeHost.RunAsync(args);
