@@ -235,6 +235,8 @@ public static partial class ControlPlaneHost
             isLoginLocked = IsLoginLocked, recordLoginFail = RecordLoginFail,
         };
 
+        // 中文原样输出（不转义为 \uXXXX），客户端日志直接可读。
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping);
         var app = builder.Build();
         app.UseWebSockets();
         app.MapGet("/api/health", Health);
@@ -243,6 +245,10 @@ public static partial class ControlPlaneHost
         app.MapPost("/admin/games", h.SaveGameRules);
         app.MapGet("/api/settings", h.GetPublicSettings);
         app.MapPost("/admin/settings", h.SaveSettings);
+        app.MapPost("/api/login", h.ClientLogin);
+        app.MapPost("/api/heartbeat", h.Heartbeat);
+        app.MapPost("/api/node/verify", h.NodeVerify);
+        app.MapPost("/api/node/heartbeat", h.NodeHeartbeat);
         app.MapPost("/api/node/relay", h.ReportRelay);
         relay.Map(app);
         app.MapGet("/api/pay/products", h.ListProducts);

@@ -165,6 +165,8 @@ public sealed class Store : IDisposable
 
     public bool IsCardUsed(string card) => Convert.ToInt64(Scalar("SELECT used_at FROM cards WHERE card=$0", card) ?? 0L) > 0;
 
+    public void BindCardMachine(string card, string machineId) => Exec("UPDATE cards SET machine_id=$1 WHERE card=$0", card, machineId);
+
     public bool DeleteCard(string card) => Exec("DELETE FROM cards WHERE card=$0", card) > 0;
 
     // ---- users ----
@@ -192,6 +194,8 @@ public sealed class Store : IDisposable
     public int AddUserDays(string username, int days) =>
         Exec("UPDATE users SET expire=MAX(expire,$1)+$2 WHERE username=$0", username, Now, days * 86400L);
 
+    public void BindUserMachine(string username, string machineId) => Exec("UPDATE users SET machine_id=$1 WHERE username=$0", username, machineId);
+
     public void UnbindMachine(string username) => Exec("UPDATE users SET machine_id='' WHERE username=$0", username);
 
     public bool DeleteUser(string username) => Exec("DELETE FROM users WHERE username=$0", username) > 0;
@@ -216,6 +220,10 @@ public sealed class Store : IDisposable
     public NodeRow? GetNode(string id) => Query(ReadNode, $"SELECT {NodeCols} FROM nodes WHERE id=$0", id).FirstOrDefault();
 
     public bool UpdateNodeEndpoint(string id, string endpoint) => Exec("UPDATE nodes SET endpoint=$1 WHERE id=$0", id, endpoint) > 0;
+
+    /// <summary>A node's heartbeat: online now, with its session and LAN counts; false for an unknown node.</summary>
+    public bool NodeHeartbeat(string id, int sessions, int lanOnline) =>
+        Exec("UPDATE nodes SET online=1, last_seen=$1, sessions=$2, lan_online=$3 WHERE id=$0", id, Now, sessions, lanOnline) > 0;
 
     public void SetNodeLimit(string id, int totalMachines, int maxSessions) =>
         Exec("UPDATE nodes SET total_machines=$1, max_sessions=$2 WHERE id=$0", id, totalMachines, maxSessions);
@@ -283,6 +291,10 @@ public sealed class Store : IDisposable
     }
 
     // ---- client versions ----
+
+    public void RecordClientVersion(string account, string version) =>
+        Exec("INSERT INTO client_versions(account, version, seen) VALUES($0,$1,$2) ON CONFLICT(account) DO UPDATE SET version=excluded.version, seen=excluded.seen",
+            account, version, Now);
 
     public object ClientVersionStats() => Query(r => new { version = r.GetString(0), count = r.GetInt32(1) },
         "SELECT version, COUNT(*) FROM client_versions GROUP BY version ORDER BY COUNT(*) DESC");

@@ -345,7 +345,7 @@ public sealed class NodeServer : IDisposable {
         for (int attempt = 1; attempt <= maxAttempts; attempt++) {
             try {
                 var r = await _http.PostAsJsonAsync("/api/node/relay",
-                    new { nodeKey = _cfg.NodeId, port });
+                    new { nodeId = _cfg.NodeId, port });
                 if (r.IsSuccessStatusCode) {
                     Emit($"公网端口 {port} 已回写控制面（客户端会自动使用）");
                     return;

@@ -218,3 +218,32 @@ public class AdminToolTests(PlaneFixture fx) : IClassFixture<PlaneFixture>
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await nodeKeyed.GetAsync("/admin/users")).StatusCode);
     }
 }
+
+public class AdminUnbindTests
+{
+    [Fact]
+    public async Task UserUnbind_ClearsTheBoundMachine_AndTheNextHeartbeatForcesTheClientOff()
+    {
+        await using var p = await Plane.StartAsync();
+        await Setup.AddNode(p, "node-1", "127.0.0.1:1");
+        using (var node = p.Http()) 
+        {
+            node.DefaultRequestHeaders.Add("X-Node-Key", Plane.NodeKey);
+            await node.PostAsJsonAsync("/api/node/heartbeat", new GarlaTix.Shared.NodeHeartbeatRequest("node-1", 0));
+        }
+        await Cli.Admin(p, "user", "add", "--name", "u-unbind", "--pass", "secret1");
+        using var http = p.Http();
+        var login = await (await http.PostAsJsonAsync("/api/login",
+            new GarlaTix.Shared.LoginRequest("", "machine-A", "1.0.0", "u-unbind", "secret1"))).Content.ReadFromJsonAsync<GarlaTix.Shared.LoginResponse>();
+        Assert.Contains("machine-A", (await Cli.Admin(p, "user", "list")).Output);
+
+        var (code, output) = await Cli.Admin(p, "user", "unbind", "u-unbind");
+        Assert.Equal(0, code);
+        Assert.Contains("\"ok\":true", output);
+        Assert.DoesNotContain("machine-A", (await Cli.Admin(p, "user", "list")).Output);
+        var hb = await (await http.PostAsJsonAsync("/api/heartbeat", new GarlaTix.Shared.HeartbeatRequest(login!.Token, 0)))
+            .Content.ReadFromJsonAsync<GarlaTix.Shared.HeartbeatResponse>();
+        Assert.False(hb!.Ok);
+        Assert.Contains("机器码已解绑", hb.Reason);
+    }
+}
