@@ -86,6 +86,22 @@ public static partial class ControlPlaneHost
             }
         }
 
+        /// <summary>A paid order's days go to its account; an order with no account gets a new card.</summary>
+        private void Deliver(string no)
+        {
+            var o2 = store.GetOrder(no);
+            if (o2 is not null && !string.IsNullOrEmpty(o2.Username) && store.GetUser(o2.Username) is not null)
+            {
+                store.DeliverDays(no, o2.Username, o2.Days);
+                var uOK = store.GetUser(o2.Username);
+                Console.WriteLine($"[pay] 订单 {no} 已到账：+{o2.Days} 天 → {o2.Username}，到期 {DateTimeOffset.FromUnixTimeSeconds(uOK!.Expire).ToLocalTime():yyyy-MM-dd}");
+            }
+            else
+            {
+                store.DeliverCard(no, o2?.Days ?? 0);
+            }
+        }
+
         internal async Task<Microsoft.AspNetCore.Http.IResult> GetOrderStatus(string no)
         {
             var o = store.GetOrder(no);
@@ -97,17 +113,7 @@ public static partial class ControlPlaneHost
                     var (paid, st, txn, err) = await wx.QueryAsync(no);
                     if (paid && store.MarkPaid(no, txn, "wechat"))
                     {
-                        var o2 = store.GetOrder(no);
-                        if (o2 is not null && !string.IsNullOrEmpty(o2.Username) && store.GetUser(o2.Username) is not null)
-                        {
-                            store.DeliverDays(no, o2.Username, o2.Days);
-                            var uOK = store.GetUser(o2.Username);
-                            Console.WriteLine($"[pay] 订单 {no} 已到账：+{o2.Days} 天 → {o2.Username}，到期 {DateTimeOffset.FromUnixTimeSeconds(uOK!.Expire).ToLocalTime():yyyy-MM-dd}");
-                        }
-                        else
-                        {
-                            store.DeliverCard(no, o2?.Days ?? 0);
-                        }
+                        Deliver(no);
                         o = store.GetOrder(no);
                     }
                     else if (st.Length > 0 && st != "NOTPAY" && st != "USERPAYING")

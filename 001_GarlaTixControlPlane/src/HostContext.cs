@@ -8,6 +8,8 @@ public static partial class ControlPlaneHost
 {
     internal static IResult NeedAdmin(HttpContext ctx) => Unauthorized(ctx);
 
+    public sealed record PaymentOrderRequest(string Token, string Plan, string Channel);
+
     /// <summary>
     /// 接口处理器：持有各处理器读取的状态，鉴权走 Build 里定义的同一组检查。
     /// </summary>
@@ -149,6 +151,122 @@ public static partial class ControlPlaneHost
             return nodeCommands.TryRemove(req.NodeId!, out var command)
                 ? Results.Json(new { ok = true, command })
                 : Results.Json(new { ok = true });
+        }
+
+        /// <summary>The subject a request acts for: its token's, else an account whose password matches.</summary>
+        private string? RequestSubject(string? token, string? username, string? password)
+        {
+            if (!string.IsNullOrWhiteSpace(token)) return ResolveToken(token);
+            var u = string.IsNullOrWhiteSpace(username) ? null : store.GetUser(username.Trim());
+            return u is not null && Store.VerifyPassword(password ?? "", u.Salt, u.Hash) ? "user:" + u.Username : null;
+        }
+
+        /// <summary>A card that may still be spent: its row, or the reason it may not.</summary>
+        private (Store.CardRow? Card, string? Reason) SpendableCard(string? code)
+        {
+            var c = string.IsNullOrWhiteSpace(code) ? null : store.GetCard(code.Trim());
+            if (c is null) return (null, "卡密不存在");
+            if (c.UsedAt > 0) return (null, "卡密已被使用");
+            if (!c.Enabled) return (null, "卡密已禁用");
+            if (c.Expire < Now) return (null, "卡密已过期");
+            return (c, null);
+        }
+
+        internal IResult Register(RegisterRequest req)
+        {
+            var username = (req.Username ?? "").Trim();
+            if (username.Length < 3) return Fail("账号至少 3 位", 400);
+            if ((req.Password ?? "").Length < 6) return Fail("密码至少 6 位", 400);
+            if (store.GetUser(username) is not null) return Fail("账号已存在", 409);
+            var (card, reason) = SpendableCard(req.Card);
+            if (card is null) return Fail(reason!, 400);
+            store.UpsertUser(username, req.Password!, card.Expire, card.NodeId, card.TunIp, "card " + card.Card, true);
+            store.MarkCardUsed(card.Card);
+            return Results.Json(new { ok = true, username, expire = card.Expire });
+        }
+
+        internal IResult ChangePassword(ChangePasswordRequest req)
+        {
+            var subject = ResolveToken(req.Token);
+            if (subject is null || !subject.StartsWith("user:", StringComparison.Ordinal)) return Fail("登录状态已失效", 401);
+            var u = store.GetUser(subject[5..]);
+            if (u is null) return Fail("账号不存在", 404);
+            if (!Store.VerifyPassword(req.OldPassword ?? "", u.Salt, u.Hash)) return Fail("原密码不正确", 400);
+            if ((req.NewPassword ?? "").Length < 6) return Fail("密码至少 6 位", 400);
+            store.SetPassword(u.Username, req.NewPassword!);
+            return Results.Json(new { ok = true });
+        }
+
+        internal IResult ResetMachine(ResetMachineRequest req)
+        {
+            var subject = RequestSubject(req.Token, req.Username, req.Password);
+            if (subject is null) return Fail(string.IsNullOrWhiteSpace(req.Token) ? "账号或密码错误" : "登录状态已失效", 401);
+            var acct = Account(subject);
+            if (acct.Reason is not null) return Fail(acct.Reason, 403);
+            var expire = store.ResetMachine(subject, req.Days ?? 3);
+            liveSessions.TryRemove(subject, out _);
+            return Results.Json(new { ok = true, expire });
+        }
+
+        internal IResult Redeem(RechargeRequest req)
+        {
+            var subject = RequestSubject(req.Token, req.Username, req.Password);
+            if (subject is null) return Fail(string.IsNullOrWhiteSpace(req.Token) ? "账号或密码错误" : "登录状态已失效", 401);
+            if (!subject.StartsWith("user:", StringComparison.Ordinal) || store.GetUser(subject[5..]) is null)
+                return Fail("请先登录账号再充值", 400);
+            var (card, reason) = SpendableCard(req.Card);
+            if (card is null) return Fail(reason!, 400);
+            var days = Math.Max(1, (int)Math.Round((card.Expire - Now) / 86400.0));
+            store.AddUserDays(subject[5..], days);
+            store.MarkCardUsed(card.Card);
+            return Results.Json(new { ok = true, days = days.ToString(), expire = store.GetUser(subject[5..])!.Expire });
+        }
+
+        /// <summary>The desktop client's WeChat order for a plan: answers order_no, code_url and price_yuan.</summary>
+        internal async Task<IResult> CreatePaymentOrder(PaymentOrderRequest req)
+        {
+            if (req.Plan == null || !products.TryGetValue(req.Plan, out var prod)) return Fail("商品不存在", 400);
+            var subject = ResolveToken(req.Token);
+            if (subject == null || !subject.StartsWith("user:", StringComparison.Ordinal)) return Fail("请先登录账号再充值", 401);
+            if (store.GetUser(subject[5..]) is null) return Fail("账号不存在", 404);
+            if (!wx.Enabled) return Fail("支付通道未开通，请联系客服付款后由管理员确认发卡", 503);
+            var order = store.CreateOrder(req.Plan, prod.Cents, prod.Days, "wechat", subject[5..]);
+            var (ok, codeUrl, error) = await wx.CreateNativeAsync(order.OrderNo, prod.Name, prod.Cents, 15);
+            if (!ok)
+            {
+                Console.WriteLine("[pay] 微信下单失败：" + error);
+                return Fail("微信支付暂不可用，请稍后重试", 502);
+            }
+            store.SetOrderCodeUrl(order.OrderNo, codeUrl);
+            return Results.Json(new { ok = true, order_no = order.OrderNo, code_url = codeUrl, price_yuan = (prod.Cents / 100d).ToString("0.00") });
+        }
+
+        /// <summary>WeChat Pay's payment callback: verified, decrypted, then the order is paid and delivered once.</summary>
+        internal async Task<IResult> PayNotify(HttpContext ctx)
+        {
+            var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
+            string H(string name) => ctx.Request.Headers[name].ToString();
+            var serial = H("Wechatpay-Serial");
+            if (!serial.StartsWith("PUB_KEY_ID", StringComparison.OrdinalIgnoreCase)) await wx.RefreshPlatformKeysAsync();
+            if (!wx.VerifyNotify(H("Wechatpay-Timestamp"), H("Wechatpay-Nonce"), body, H("Wechatpay-Signature"), serial))
+                return Results.Json(new { code = "FAIL", message = "签名验证失败" }, statusCode: 401);
+            try
+            {
+                using var doc = JsonDocument.Parse(body);
+                var res = doc.RootElement.GetProperty("resource");
+                var plain = wx.DecryptResource(res.GetProperty("ciphertext").GetString() ?? "", res.GetProperty("nonce").GetString() ?? "",
+                    res.TryGetProperty("associated_data", out var ad) ? ad.GetString() ?? "" : "");
+                if (plain is null) return Results.Json(new { code = "FAIL", message = "解密失败" }, statusCode: 400);
+                using var tx = JsonDocument.Parse(plain);
+                var no = tx.RootElement.GetProperty("out_trade_no").GetString() ?? "";
+                var txn = tx.RootElement.TryGetProperty("transaction_id", out var t) ? t.GetString() ?? "" : "";
+                if (tx.RootElement.GetProperty("trade_state").GetString() == "SUCCESS" && store.MarkPaid(no, txn, "wechat")) Deliver(no);
+            }
+            catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
+            {
+                return Results.Json(new { code = "FAIL", message = "报文格式错误" }, statusCode: 400);
+            }
+            return Results.Json(new { code = "SUCCESS", message = "成功" });
         }
 
         internal IResult Cidr()

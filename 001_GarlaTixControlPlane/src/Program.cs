@@ -251,10 +251,17 @@ public static partial class ControlPlaneHost
         app.MapPost("/api/node/heartbeat", h.NodeHeartbeat);
         app.MapPost("/api/node/relay", h.ReportRelay);
         relay.Map(app);
+        app.MapPost("/api/register", h.Register);
+        app.MapPost("/api/reset-machine", h.ResetMachine);
+        app.MapPost("/api/password", h.ChangePassword);
+        app.MapPost("/api/redeem", h.Redeem);
         app.MapGet("/api/pay/products", h.ListProducts);
         app.MapPost("/api/pay/create", h.CreatePay);
         app.MapGet("/api/pay/qr", h.PayQr);
         app.MapGet("/api/pay/order/{no}", h.GetOrderStatus);
+        app.MapPost("/api/pay/notify", (Delegate)h.PayNotify);   // as a Delegate, so its IResult is written
+        app.MapPost("/api/payment/create-order", h.CreatePaymentOrder);
+        app.MapGet("/api/payment/status/{no}", h.GetOrderStatus);
         app.MapGet("/admin", AdminPage);
         app.MapPost("/admin/login", h.Login);
         app.MapPost("/admin/logout", h.Logout);

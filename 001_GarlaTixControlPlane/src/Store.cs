@@ -167,6 +167,8 @@ public sealed class Store : IDisposable
 
     public void BindCardMachine(string card, string machineId) => Exec("UPDATE cards SET machine_id=$1 WHERE card=$0", card, machineId);
 
+    public void MarkCardUsed(string card) => Exec("UPDATE cards SET used_at=$1 WHERE card=$0", card, Now);
+
     public bool DeleteCard(string card) => Exec("DELETE FROM cards WHERE card=$0", card) > 0;
 
     // ---- users ----
@@ -195,6 +197,21 @@ public sealed class Store : IDisposable
         Exec("UPDATE users SET expire=MAX(expire,$1)+$2 WHERE username=$0", username, Now, days * 86400L);
 
     public void BindUserMachine(string username, string machineId) => Exec("UPDATE users SET machine_id=$1 WHERE username=$0", username, machineId);
+
+    public void SetPassword(string username, string password)
+    {
+        var (salt, hash) = HashPassword(password);
+        Exec("UPDATE users SET salt=$1, hash=$2 WHERE username=$0", username, salt, hash);
+    }
+
+    /// <summary>Unbinds the machine of an account ("user:name") or card and takes days off its expiry; returns the new expiry.</summary>
+    public long ResetMachine(string subject, int days)
+    {
+        var user = subject.StartsWith("user:", StringComparison.Ordinal);
+        var (table, key, id) = user ? ("users", "username", subject[5..]) : ("cards", "card", subject);
+        Exec($"UPDATE {table} SET machine_id='', expire=expire-$1 WHERE {key}=$0", id, days * 86400L);
+        return Convert.ToInt64(Scalar($"SELECT expire FROM {table} WHERE {key}=$0", id) ?? 0L);
+    }
 
     public void UnbindMachine(string username) => Exec("UPDATE users SET machine_id='' WHERE username=$0", username);
 

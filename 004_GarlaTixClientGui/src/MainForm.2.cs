@@ -193,7 +193,7 @@ public sealed partial class MainForm : Form
             }
             try
             {
-                var req = new { token = _session!.Token, code = card };
+                var req = new { token = _session!.Token, card };
                 string url = SiteBase() + "/api/redeem";
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
                 var resp = await _http.PostAsJsonAsync(url, req, cts.Token);

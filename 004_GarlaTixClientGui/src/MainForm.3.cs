@@ -273,7 +273,7 @@ public sealed partial class MainForm : Form
         {
             var resp = await _http.PostAsJsonAsync(ServerBase() + "/api/password", new
             {
-                auth = _session.Token,
+                token = _session.Token,
                 oldPassword = input[0],
                 newPassword = input[1],
             });

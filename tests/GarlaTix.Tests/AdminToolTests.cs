@@ -225,16 +225,10 @@ public class AdminUnbindTests
     public async Task UserUnbind_ClearsTheBoundMachine_AndTheNextHeartbeatForcesTheClientOff()
     {
         await using var p = await Plane.StartAsync();
-        await Setup.AddNode(p, "node-1", "127.0.0.1:1");
-        using (var node = p.Http()) 
-        {
-            node.DefaultRequestHeaders.Add("X-Node-Key", Plane.NodeKey);
-            await node.PostAsJsonAsync("/api/node/heartbeat", new GarlaTix.Shared.NodeHeartbeatRequest("node-1", 0));
-        }
+        await Setup.OnlineNode(p);
         await Cli.Admin(p, "user", "add", "--name", "u-unbind", "--pass", "secret1");
         using var http = p.Http();
-        var login = await (await http.PostAsJsonAsync("/api/login",
-            new GarlaTix.Shared.LoginRequest("", "machine-A", "1.0.0", "u-unbind", "secret1"))).Content.ReadFromJsonAsync<GarlaTix.Shared.LoginResponse>();
+        var login = await (await Setup.Login(p, "u-unbind", "secret1")).Content.ReadFromJsonAsync<GarlaTix.Shared.LoginResponse>();
         Assert.Contains("machine-A", (await Cli.Admin(p, "user", "list")).Output);
 
         var (code, output) = await Cli.Admin(p, "user", "unbind", "u-unbind");

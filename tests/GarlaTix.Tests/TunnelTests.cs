@@ -17,6 +17,18 @@ public static class Setup
         (await http.PostAsJsonAsync("/admin/nodes", new { id, endpoint, region = "" })).EnsureSuccessStatusCode();
     }
 
+    /// <summary>A node that has sent its heartbeat, so logins can pick it.</summary>
+    public static async Task OnlineNode(Plane p, string id = "node-1")
+    {
+        await AddNode(p, id, "127.0.0.1:1");
+        using var http = p.Http();
+        http.DefaultRequestHeaders.Add("X-Node-Key", Plane.NodeKey);
+        (await http.PostAsJsonAsync("/api/node/heartbeat", new NodeHeartbeatRequest(id, 0))).EnsureSuccessStatusCode();
+    }
+
+    public static async Task<HttpResponseMessage> Login(Plane p, string user, string pass, string machine = "machine-A") =>
+        await p.Http().PostAsJsonAsync("/api/login", new LoginRequest("", machine, "1.0.0", user, pass));
+
     public static async Task<string> Card(Plane p, long? expire = null, bool enabled = true, string node = "node-1", string? card = null)
     {
         card ??= "T-" + Guid.NewGuid().ToString("N")[..12];

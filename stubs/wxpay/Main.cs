@@ -1,0 +1,1 @@
+GarlaTix.WxPayStub.WxPayStub.Build(args).Run();
