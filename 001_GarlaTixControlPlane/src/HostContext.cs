@@ -55,7 +55,7 @@ public static partial class ControlPlaneHost
             {
                 var u = store.GetUser(subject[5..]);
                 if (u is null) return ("账号已被删除", "", 0, "", "");
-                if (!u.Enabled) return ("账号已被停用", "", 0, "", "");
+                if (!u.Enabled) return (u.BanReason.Length > 0 ? "账号已被停用：" + u.BanReason : "账号已被停用", "", 0, "", "");
                 if (u.Expire < Now) return ("账号已到期", "", 0, "", "");
                 return (null, u.TunIp, u.Expire, u.NodeId, u.MachineId);
             }
@@ -267,6 +267,12 @@ public static partial class ControlPlaneHost
                 return Results.Json(new { code = "FAIL", message = "报文格式错误" }, statusCode: 400);
             }
             return Results.Json(new { code = "SUCCESS", message = "成功" });
+        }
+
+        internal IResult DisableUser(HttpContext ctx, string username, DisableUserRequest req)
+        {
+            if (!IsAdmin(ctx)) return AdminUnauthorized(ctx);
+            return Results.Json(new { ok = store.DisableUser(username, (req.Reason ?? "").Trim()), username });
         }
 
         internal IResult Cidr()

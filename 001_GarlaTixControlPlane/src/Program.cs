@@ -273,6 +273,7 @@ public static partial class ControlPlaneHost
         app.MapPost("/admin/users", h.UpsertUser);
         app.MapPost("/admin/users/{username}/days", h.AddUserDays);
         app.MapPost("/admin/users/{username}/unbind", h.UnbindUser);
+        app.MapPost("/admin/users/{username}/disable", h.DisableUser);
         app.MapDelete("/admin/users/{username}", h.DeleteUser);
         app.MapGet("/admin/nodes", h.ListNodes);
         app.MapPost("/admin/nodes", h.UpsertNode);

@@ -14,7 +14,7 @@ public sealed class Store : IDisposable
         string Note, string BanReason, string MachineId, long UsedAt);
 
     public sealed record UserRow(string Username, string Salt, string Hash, long Expire, string NodeId, string TunIp,
-        string Note, bool Enabled, string MachineId);
+        string Note, bool Enabled, string MachineId, string BanReason);
 
     public sealed record NodeRow(string Id, string Endpoint, string PubKey, string Region, bool Online, long LastSeen,
         int Sessions, int LanOnline, int TotalMachines, int MaxSessions)
@@ -56,7 +56,8 @@ public sealed class Store : IDisposable
                 used_at INTEGER NOT NULL DEFAULT 0);
             CREATE TABLE IF NOT EXISTS users (username TEXT PRIMARY KEY, salt TEXT NOT NULL, hash TEXT NOT NULL,
                 expire INTEGER NOT NULL, node_id TEXT NOT NULL DEFAULT '', tun_ip TEXT NOT NULL DEFAULT '',
-                note TEXT NOT NULL DEFAULT '', enabled INTEGER NOT NULL DEFAULT 1, machine_id TEXT NOT NULL DEFAULT '');
+                note TEXT NOT NULL DEFAULT '', enabled INTEGER NOT NULL DEFAULT 1, machine_id TEXT NOT NULL DEFAULT '',
+                ban_reason TEXT NOT NULL DEFAULT '');
             CREATE TABLE IF NOT EXISTS nodes (id TEXT PRIMARY KEY, endpoint TEXT NOT NULL DEFAULT '', pub_key TEXT NOT NULL DEFAULT '',
                 region TEXT NOT NULL DEFAULT '', online INTEGER NOT NULL DEFAULT 0, last_seen INTEGER NOT NULL DEFAULT 0,
                 sessions INTEGER NOT NULL DEFAULT 0, lan_online INTEGER NOT NULL DEFAULT 0,
@@ -174,9 +175,9 @@ public sealed class Store : IDisposable
     // ---- users ----
 
     private static UserRow ReadUser(SqliteDataReader r) => new(r.GetString(0), r.GetString(1), r.GetString(2), r.GetInt64(3),
-        r.GetString(4), r.GetString(5), r.GetString(6), r.GetInt64(7) != 0, r.GetString(8));
+        r.GetString(4), r.GetString(5), r.GetString(6), r.GetInt64(7) != 0, r.GetString(8), r.GetString(9));
 
-    private const string UserCols = "username, salt, hash, expire, node_id, tun_ip, note, enabled, machine_id";
+    private const string UserCols = "username, salt, hash, expire, node_id, tun_ip, note, enabled, machine_id, ban_reason";
 
     public void UpsertUser(string username, string password, long expire, string nodeId, string tunIp, string note, bool enabled)
     {
@@ -184,7 +185,7 @@ public sealed class Store : IDisposable
         Exec("""
             INSERT INTO users(username, salt, hash, expire, node_id, tun_ip, note, enabled) VALUES($0,$1,$2,$3,$4,$5,$6,$7)
             ON CONFLICT(username) DO UPDATE SET salt=excluded.salt, hash=excluded.hash, expire=excluded.expire,
-                node_id=excluded.node_id, tun_ip=excluded.tun_ip, note=excluded.note, enabled=excluded.enabled
+                node_id=excluded.node_id, tun_ip=excluded.tun_ip, note=excluded.note, enabled=excluded.enabled, ban_reason=''
             """, username, salt, hash, expire, nodeId ?? "", tunIp ?? "", note ?? "", enabled ? 1 : 0);
     }
 
@@ -212,6 +213,9 @@ public sealed class Store : IDisposable
         Exec($"UPDATE {table} SET machine_id='', expire=expire-$1 WHERE {key}=$0", id, days * 86400L);
         return Convert.ToInt64(Scalar($"SELECT expire FROM {table} WHERE {key}=$0", id) ?? 0L);
     }
+
+    public bool DisableUser(string username, string reason) =>
+        Exec("UPDATE users SET enabled=0, ban_reason=$1 WHERE username=$0", username, reason ?? "") > 0;
 
     public void UnbindMachine(string username) => Exec("UPDATE users SET machine_id='' WHERE username=$0", username);
 

@@ -504,7 +504,7 @@ public sealed partial class MainForm : Form
 
         _client = null;
         _session = null;
-        ApplyWindowMode(interactive: true);
+        ApplyWindowMode(login: true);
         _mainPage.Visible = false;
         CrossFade(() =>
         {
@@ -545,7 +545,7 @@ public sealed partial class MainForm : Form
         Disconnect();
         _client = null;
         _session = null;
-        ApplyWindowMode(interactive: true);
+        ApplyWindowMode(login: true);
         _mainPage.Visible = false;
 
         _loginPage.Visible = true;
@@ -569,6 +569,7 @@ public sealed partial class MainForm : Form
             // 解析延长后的到期时间
             using var doc = System.Text.Json.JsonDocument.Parse(body);
             long exp = doc.RootElement.GetProperty("expire").GetInt64();
+            _session.Expire = exp; _session.AccountExpire = exp;
             string date = DateTimeOffset.FromUnixTimeSeconds(exp).ToLocalTime().ToString("yyyy-MM-dd");
             _accountInfo.Text = _accountInfo.Text.Split("   到期")[0] + "   到期 " + date;
             AppendLog(Lang.T("log.resetOk", date));

@@ -293,7 +293,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private async Task<string[]?> ShowInputAsync(string title, (string Label, string Value)[] fields)
+    private async Task<string[]?> ShowInputAsync(string title, params (string Label, string Value)[] fields)
     {
         HideInput();
         _inputTcs = new TaskCompletionSource<string[]?>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -607,6 +607,10 @@ public sealed partial class MainForm : Form
                 if (s?.User is not null)
                 {
                     _user.Text = s.User;
+                }
+                if (!string.IsNullOrWhiteSpace(s?.Server))
+                {
+                    _server = s.Server;
                 }
                 if (!string.IsNullOrEmpty(s?.Pass))
                 {

@@ -1,7 +1,9 @@
 /*
  * Stand-in for the Wintun driver library (wintun.dll) on Linux: the calls TunDevice imports, done over
  * /dev/net/tun. Built by the Shared project with gcc and embedded as the resource "wintun.dll".
- * An adapter name longer than 15 bytes (IFNAMSIZ - 1) is cut to 15 bytes, as the netsh stand-in does.
+ * An adapter name longer than 15 bytes (IFNAMSIZ - 1) is cut to 15 bytes, and the bytes Linux refuses in
+ * an interface name ('/', ':', white space and 0xA0, which is inside many UTF-8 characters) become '_',
+ * as the netsh stand-in does.
  * There is no read event: WintunGetReadWaitEvent answers NULL, so TunDevice polls.
  */
 #include <errno.h>
@@ -40,6 +42,8 @@ void *WintunCreateAdapter(const uint16_t *name, const uint16_t *tunnelType, cons
     adapter_t *a = calloc(1, sizeof *a);
     if (!a) return NULL;
     utf16_to_utf8(name, a->name, IFNAMSIZ - 1);
+    for (char *p = a->name; *p; p++)
+        if (strchr("/: \t\n\v\f\r\xa0", *p)) *p = '_';
     a->fd = open("/dev/net/tun", O_RDWR | O_NONBLOCK | O_CLOEXEC);
     if (a->fd < 0) { int e = errno; free(a); errno = e; return NULL; }
     struct ifreq ifr;
