@@ -275,6 +275,13 @@ public static partial class ControlPlaneHost
             return Results.Json(new { ok = store.DisableUser(username, (req.Reason ?? "").Trim()), username });
         }
 
+        /// <summary>The client's update manifest: update.json beside the program when an operator put one there.</summary>
+        internal IResult Update()
+        {
+            var path = Path.Combine(AppContext.BaseDirectory, "update.json");
+            return File.Exists(path) ? Results.File(path, "application/json") : Results.NotFound();
+        }
+
         internal IResult Cidr()
         {
             var c = store.LatestCidr();

@@ -241,6 +241,7 @@ public static partial class ControlPlaneHost
         app.UseWebSockets();
         app.MapGet("/api/health", Health);
         app.MapGet("/api/cidr", h.Cidr);
+        app.MapGet("/api/update", h.Update);
         app.MapGet("/api/games", h.GetGameRules);
         app.MapPost("/admin/games", h.SaveGameRules);
         app.MapGet("/api/settings", h.GetPublicSettings);

@@ -360,7 +360,7 @@ public sealed partial class MainForm : Form
 
     private async Task ShowInfoAsync(string title, string message)
     {
-        await ShowInputAsync(title, Array.Empty<(string, string)>());
+        await ShowConfirmAsync(title, message, Lang.T("common.ok"), "");
     }
 
     private void HideInput()

@@ -1,8 +1,8 @@
 // Stand-in for the WeChat Pay v3 API (a billing service), for local runs and tests: the calls WxPay makes
 // (Native order, query by out-trade-no, platform certificates), reached through the control plane's
 // WX_API_BASE. Each order gets a new code_url and stays NOTPAY until a test's own call
-// (POST /stub/orders/{no}/pay) marks it paid. Requests must carry a merchant signature that verifies with
-// MchPublicKeyPath. Settings (--Name=value or environment): MchPublicKeyPath, and for /v3/certificates
+// (POST /stub/orders/{no}/pay) marks it paid; GET /stub/orders lists the orders for such a test.
+// Requests must carry a merchant signature that verifies with MchPublicKeyPath. Settings (--Name=value or environment): MchPublicKeyPath, and for /v3/certificates
 // ApiV3Key, PlatformCertPath and PlatformSerial.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -108,7 +108,9 @@ public static class WxPayStub
             });
         });
 
-        // The test's own call: the buyer has paid.
+        // The test's own calls: which orders there are, and that the buyer has paid.
+        app.MapGet("/stub/orders", () => Results.Json(orders.Select(kv => new { out_trade_no = kv.Key, code_url = kv.Value.CodeUrl, trade_state = kv.Value.State })));
+
         app.MapPost("/stub/orders/{no}/pay", (string no) =>
         {
             if (!orders.TryGetValue(no, out var o)) return Results.NotFound();

@@ -12,27 +12,49 @@ namespace GarlaTix.Tests;
 /// <summary>One UI thread for the whole run; every MainForm lives on it.</summary>
 public static class Ui
 {
-    private static readonly Form Host = StartHost();
-
-    private static Form StartHost()
+    private sealed class Loop
     {
-        Form? host = null;
-        using var ready = new ManualResetEventSlim();
-        var t = new Thread(() =>
-        {
-            host = new Form { ShowInTaskbar = false };
-            _ = host.Handle;
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        ready.Wait();
-        return host!;
+        public Form Host = null!;
+        public Thread Thread = null!;
+        public volatile bool Ended;
     }
 
-    public static T Run<T>(Func<T> f) => (T)Host.Invoke(f);
-    public static void Run(Action a) => Host.Invoke(a);
+    private static Loop? _loop;
+
+    /// <summary>The UI thread, started again when a test's Application.Exit has ended its loop.</summary>
+    private static Loop Current()
+    {
+        if (_loop is { Ended: false }) return _loop;
+        _loop?.Thread.Join();
+        var loop = new Loop();
+        using var ready = new ManualResetEventSlim();
+        loop.Thread = new Thread(() =>
+        {
+            loop.Host = new Form { ShowInTaskbar = false };
+            _ = loop.Host.Handle;
+            ready.Set();
+            Application.Run();
+            loop.Ended = true;
+        }) { IsBackground = true };
+        loop.Thread.SetApartmentState(ApartmentState.STA);
+        loop.Thread.Start();
+        ready.Wait();
+        return _loop = loop;
+    }
+
+    public static T Run<T>(Func<T> f)
+    {
+        while (true)
+        {
+            var loop = Current();
+            if (!loop.Host.InvokeRequired) return f();
+            var call = loop.Host.BeginInvoke(f);
+            while (!call.AsyncWaitHandle.WaitOne(100) && !loop.Ended) { }
+            if (call.IsCompleted) return (T)loop.Host.EndInvoke(call)!;
+        }
+    }
+
+    public static void Run(Action a) => Run<object?>(() => { a(); return null; });
 
     public static async Task Until(Func<bool> done, int seconds = 20, string what = "")
     {
@@ -79,6 +101,27 @@ public sealed class Gui : IDisposable
     }
 
     public bool Shows(string text) => Ui.Run(() => All(Form).Any(c => c.Visible && c.Text.Contains(text)));
+
+    /// <summary>The text boxes of the dialog in this panel field, filled in order.</summary>
+    public async Task Fill(string panel, params string[] values)
+    {
+        await Ui.Until(() => All(Get<Control>(panel)).OfType<TextBox>().Count(b => b.Visible) == values.Length, 10, panel);
+        Ui.Run(() =>
+        {
+            var boxes = All(Get<Control>(panel)).OfType<TextBox>().ToArray();
+            for (var i = 0; i < values.Length; i++) boxes[i].Text = values[i];
+        });
+    }
+
+    /// <summary>The message of the confirm / info dialog once it shows, which is then closed with its button.</summary>
+    public async Task<string> Info()
+    {
+        await Ui.Until(() => Get<Control?>("_confirmPanel") is { Visible: true } p && All(p).OfType<FlatButton>().Any(b => b.Visible), 10, "info dialog");
+        var text = Ui.Run(() => ((Label)((object[])Get<Control>("_confirmPanel").Tag!)[1]).Text);
+        Ui.Run(() => Click(All(Get<Control>("_confirmPanel")).OfType<FlatButton>().First()));
+        await Ui.Until(() => !Get<Control>("_confirmPanel").Visible, 10, "info dialog closed");
+        return text;
+    }
 
     private static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
@@ -129,6 +172,7 @@ public sealed class World : IDisposable
     public static readonly string NodeKey = SharedKey.Derive(Secret, "node-plane");
     private readonly Proc _plane;
     public string Url { get; }
+    public static string PlaneDir => Path.Combine(Proc.Root, "001_GarlaTixControlPlane", "bin", "Debug", "net10.0");
     public HttpClient Admin { get; }
 
     public World(Dictionary<string, string>? env = null)
@@ -150,7 +194,9 @@ public sealed class World : IDisposable
             ["NETLINK_HMAC_SECRET"] = Secret, ["Logging__LogLevel__Default"] = "Warning",
         };
         foreach (var kv in env ?? new()) vars[kv.Key] = kv.Value;
-        _plane = new Proc(Path.Combine(Proc.Root, "001_GarlaTixControlPlane", "bin", "Debug", "net10.0", "GarlaTix.ControlPlane"), [], env: vars);
+        Environment.SetEnvironmentVariable("FL_PAY_BASE", Url);
+        Environment.SetEnvironmentVariable("FL_SITE", Url);
+        _plane = new Proc(Path.Combine(PlaneDir, "GarlaTix.ControlPlane"), [], env: vars);
         Admin = new HttpClient { BaseAddress = new Uri(Url) };
         Admin.DefaultRequestHeaders.Add("X-Admin-Key", AdminKey);
         for (var i = 0; i < 100; i++)
@@ -187,6 +233,16 @@ public sealed class World : IDisposable
         using var node = new HttpClient { BaseAddress = new Uri(Url) };
         node.DefaultRequestHeaders.Add("X-Node-Key", NodeKey);
         node.PostAsJsonAsync("/api/node/heartbeat", new NodeHeartbeatRequest("node-1", 0)).Result.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>An account on an online node, logged in through the client.</summary>
+    public async Task<Gui> LoggedIn(string user, int days = 10)
+    {
+        OnlineNode();
+        User(user, days: days);
+        var gui = Gui.Start();
+        await gui.LogIn(user, "secret1");
+        return gui;
     }
 
     public void User(string name, string pass = "secret1", int days = 10) =>
