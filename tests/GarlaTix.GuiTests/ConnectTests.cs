@@ -19,7 +19,7 @@ public class ConnectTests
         (await w.Admin.PostAsJsonAsync("/admin/nodes", new { id = "node-1", endpoint = $"{ns.NsIp}:{udp}", region = "" })).EnsureSuccessStatusCode();
         w.User("gina");
         await w.Admin.PostAsJsonAsync("/admin/cidr", new { cidrs = new[] { "203.0.113.0/24" } });
-        await w.Admin.PostAsJsonAsync("/admin/games", new GameRulesResponse(0, new[] { new GameRule("测试游戏", new[] { "sleep" }) }));
+        await w.Admin.PostAsJsonAsync("/admin/games", new GameRulesResponse(0, new[] { new GameRule("测试游戏", new[] { "gtxgame2" }) }));
         var cfg = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
         File.WriteAllText(cfg, JsonSerializer.Serialize(new
         {
@@ -28,7 +28,7 @@ public class ConnectTests
         }));
         using var node = new Proc(Path.Combine(Proc.Root, "006_GarlaTixNode", "bin", "Debug", "net10.0", "GarlaTix.Node"), new[] { "--config", cfg }, ns.Name);
         await node.WaitForAsync("心跳上报");
-        using var game = System.Diagnostics.Process.Start("sleep", "120")!;
+        using var game = Proc.Game("gtxgame2");
         try
         {
             using var gui = Gui.Start();

@@ -65,6 +65,16 @@ public sealed class Proc : IDisposable
         _p.Dispose();
     }
 
+    /// <summary>A stand-in game: the sleep program under a name of its own, running until killed.</summary>
+    public static System.Diagnostics.Process Game(string name)
+    {
+        var exe = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), name);
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        File.Copy(File.Exists("/usr/bin/sleep") ? "/usr/bin/sleep" : "/bin/sleep", exe);
+        Sh("chmod", "+x", exe);
+        return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, "600") { UseShellExecute = false })!;
+    }
+
     /// <summary>Runs a command to its end and returns its output (throws on a non-zero exit).</summary>
     public static string Sh(params string[] args)
     {

@@ -238,13 +238,13 @@ public class TunnelTests
         using var tun = TunDevice.Create("gtxgame");
         tun.SetAddress("10.77.0.2");
         var games = new List<string>();
-        using (var watcher = new GameWatcher("10.77.0.1", _ => { }, ["sleep"]))
+        using (var watcher = new GameWatcher("10.77.0.1", _ => { }, ["gtxgame1"]))
         {
             watcher.GamesChanged += g => { lock (games) { games.Clear(); games.AddRange(g); } };
             watcher.Start(["203.0.113.0/24", "not-a-cidr"]);
-            using var game = System.Diagnostics.Process.Start("sleep", "60")!;
+            using var game = Proc.Game("gtxgame1");
             await Until(() => Proc.Sh("ip", "route", "show", "203.0.113.0/24").Contains("via 10.77.0.1"));
-            lock (games) Assert.Contains("sleep", games);
+            lock (games) Assert.Contains("gtxgame1", games);
             Assert.Contains("203.0.113.0/255.255.255.0", watcher.CurrentRoutes);
             game.Kill();
             await Until(() => Proc.Sh("ip", "route", "show", "203.0.113.0/24").Trim().Length == 0);
