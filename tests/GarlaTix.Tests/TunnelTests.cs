@@ -57,6 +57,16 @@ public static class Setup
     public static string ClientConfig(Plane p, string card, string machine = "", bool noTun = true, string tunName = "gtxclient", string[]? extraGames = null) =>
         Json(new ClientConfig(p.Url, card, machine, tunName, "10.66.0.1", noTun, 5, extraGames));
 
+    /// <summary>A node program on loopback, registered and past its first heartbeat.</summary>
+    public static async Task<Proc> LocalNode(Plane p)
+    {
+        var port = Plane.FreePort(SocketType.Dgram);
+        await AddNode(p, "node-1", "127.0.0.1:" + port);
+        var node = new Proc("GarlaTix.Node", ["--config", NodeConfig(p.Url, port), "--no-tun"]);
+        await node.WaitForAsync("心跳上报");
+        return node;
+    }
+
     public static async Task<JsonElement> AdminGet(Plane p, string path) =>
         await p.Http(Plane.AdminKey).GetFromJsonAsync<JsonElement>(path);
 }
@@ -67,11 +77,8 @@ public class TunnelTests
     public async Task NoTun_ClientAndNodeMeetWithTheEcdhHandshake_AndCtrlCExitsCleanly()
     {
         await using var p = await Plane.StartAsync();
-        var port = Plane.FreePort(SocketType.Dgram);
-        await Setup.AddNode(p, "node-1", "127.0.0.1:" + port);
+        using var node = await Setup.LocalNode(p);
         var card = await Setup.Card(p);
-        using var node = new Proc("GarlaTix.Node", ["--config", Setup.NodeConfig(p.Url, port), "--no-tun"]);
-        await node.WaitForAsync("心跳上报");
         using var client = new Proc("GarlaTix.Client", ["--config", Setup.ClientConfig(p, card), "--no-tun"]);
         await client.WaitForAsync("隧道已建立");
         await node.WaitForAsync("会话建立(ECDH) card=" + card);
@@ -97,10 +104,7 @@ public class TunnelTests
     public async Task Login_Refused_PrintsTheServersReasonAndExitsNonZero(string kind, string reason)
     {
         await using var p = await Plane.StartAsync();
-        var port = Plane.FreePort(SocketType.Dgram);
-        await Setup.AddNode(p, "node-1", "127.0.0.1:" + port);
-        using var node = new Proc("GarlaTix.Node", ["--config", Setup.NodeConfig(p.Url, port)]);
-        await node.WaitForAsync("心跳上报");
+        using var node = await Setup.LocalNode(p);
         var card = kind switch
         {
             "wrong" => "NO-SUCH-CARD",
@@ -123,11 +127,8 @@ public class TunnelTests
     public async Task Heartbeat_ForcesTheClientOff_WhenTheAccountChangesWhileConnected(string change, string reason)
     {
         await using var p = await Plane.StartAsync();
-        var port = Plane.FreePort(SocketType.Dgram);
-        await Setup.AddNode(p, "node-1", "127.0.0.1:" + port);
+        using var node = await Setup.LocalNode(p);
         var card = await Setup.Card(p);
-        using var node = new Proc("GarlaTix.Node", ["--config", Setup.NodeConfig(p.Url, port)]);
-        await node.WaitForAsync("心跳上报");
         using var client = new Proc("GarlaTix.Client", ["--config", Setup.ClientConfig(p, card)]);
         await client.WaitForAsync("隧道已建立");
 
