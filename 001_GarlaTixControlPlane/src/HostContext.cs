@@ -71,7 +71,8 @@ public static partial class ControlPlaneHost
         {
             var subject = ResolveToken(token);
             if (subject is null) return (null, "");
-            using var doc = JsonDocument.Parse(Crypto.VerifyToken(token!, secret)!);
+            // ResolveToken has checked the signature and expiry; the payload is only decoded here.
+            using var doc = JsonDocument.Parse(Crypto.FromB64Url(token!.Split('.')[1]));
             return (subject, doc.RootElement.TryGetProperty("m", out var m) ? m.GetString() ?? "" : "");
         }
 
