@@ -61,6 +61,7 @@ public static partial class ControlPlaneHost
             }
             var c = store.GetCard(subject);
             if (c is null) return ("卡密不存在", "", 0, "", "");
+            if (c.UsedAt > 0) return ("卡密已被使用", "", 0, "", "");
             if (!c.Enabled) return (c.BanReason.Length > 0 ? "卡密已禁用：" + c.BanReason : "卡密已禁用", "", 0, "", "");
             if (c.Expire < Now) return ("卡密已过期", "", 0, "", "");
             return (null, c.TunIp, c.Expire, c.NodeId, c.MachineId);
@@ -120,7 +121,7 @@ public static partial class ControlPlaneHost
             if (subject is null) return Fail("登录状态已失效", 401);
             var acct = Account(subject);
             var reason = acct.Reason
-                ?? (acct.Machine.Length == 0 ? "账号已失效：机器码已解绑" : acct.Machine != machine ? "已绑定其他机器" : null);
+                ?? (acct.Machine.Length > 0 && acct.Machine != machine ? "已绑定其他机器" : null);
             if (reason is not null)
             {
                 liveSessions.TryRemove(subject, out _);
@@ -137,7 +138,7 @@ public static partial class ControlPlaneHost
             var (subject, machine) = ReadToken(req.Token);
             if (subject is null) return Results.Json(new NodeVerifyResponse(false, "", 0, "", "登录状态已失效"));
             var acct = Account(subject);
-            var reason = acct.Reason ?? (acct.Machine != machine ? "已绑定其他机器" : null);
+            var reason = acct.Reason ?? (acct.Machine.Length > 0 && acct.Machine != machine ? "已绑定其他机器" : null);
             return Results.Json(reason is null
                 ? new NodeVerifyResponse(true, acct.TunIp, acct.Expire, subject, "")
                 : new NodeVerifyResponse(false, "", 0, subject, reason));

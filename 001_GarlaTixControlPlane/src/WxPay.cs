@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 
@@ -134,7 +135,7 @@ public sealed class WxPay {
                 // Certificates that fail to decrypt are skipped. Keys from earlier fetches are
                 // never removed, only overwritten by serial.
                 if (pem == null) continue;
-                var rsa = RSA.Create(); rsa.ImportFromPem(pem);
+                var rsa = X509Certificate2.CreateFromPem(pem).GetRSAPublicKey()!;
                 lock (PlatformKeys) { PlatformKeys[serial] = rsa; }
             }
             _keysFetchedAt = DateTime.UtcNow;

@@ -92,7 +92,7 @@ public static class NodeHost
             url = url.TrimEnd('/');
             if (!url.Contains("/relay/node")) url = url.TrimEnd('/') + "/relay/node";
 
-            relay = new RelayClient(url, cfg.NodeId, cfg.RelayKey ?? "", Console.WriteLine);
+            relay = new RelayClient(url, cfg.NodeId, NodeAuth.Key(cfg) ?? "", Console.WriteLine);
             var captured = relay;
             // 中继分配的公网端口回调到控制面
             captured.PortAssigned += async (port) =>

@@ -3,7 +3,7 @@
 // WX_API_BASE. Each order gets a new code_url and stays NOTPAY until a test's own call
 // (POST /stub/orders/{no}/pay) marks it paid; GET /stub/orders lists the orders for such a test.
 // Requests must carry a merchant signature that verifies with MchPublicKeyPath. Settings (--Name=value or environment): MchPublicKeyPath, and for /v3/certificates
-// ApiV3Key, PlatformCertPath and PlatformSerial.
+// ApiV3Key, PlatformCertPath (the platform certificate, X.509 PEM) and PlatformSerial.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;

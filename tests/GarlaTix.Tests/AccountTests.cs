@@ -33,6 +33,8 @@ public class AccountTests
         var login = await LoggedIn(p, "newbie", "secret1");
         Assert.Equal(expire, login.AccountExpire);
         Assert.True((await Setup.AdminGet(p, "/admin/cards"))[0].GetProperty("used").GetBoolean());
+        var byCard = await p.Http().PostAsJsonAsync("/api/login", new LoginRequest(card, "machine-B", "1.0.0"));
+        Assert.Equal("卡密已被使用", (await byCard.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
     }
 
     [Theory]
@@ -76,7 +78,7 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task ResetMachine_LetsAnotherMachineLogIn_AndTakesThreeDaysOffTheExpiry()
+    public async Task ResetMachine_KeepsTheSession_LetsAnotherMachineLogIn_AndTakesThreeDaysOffTheExpiry()
     {
         await using var p = await Plane.StartAsync();
         await Setup.OnlineNode(p);
@@ -86,6 +88,7 @@ public class AccountTests
 
         var r = await Post(p, "/api/reset-machine", new { token = login.Token, days = 3 });
         Assert.Equal(login.Expire - 3 * 86400, r.GetProperty("expire").GetInt64());
+        Assert.True((await Post(p, "/api/heartbeat", new HeartbeatRequest(login.Token, 0))).GetProperty("ok").GetBoolean());
         Assert.Equal(login.Expire - 3 * 86400, (await LoggedIn(p, "mover", "secret1", "machine-B")).Expire);
     }
 
@@ -122,6 +125,7 @@ public class AccountTests
 public sealed class PayWorld : IAsyncDisposable
 {
     public const string ApiV3Key = "0123456789abcdef0123456789abcdef";
+    public const string PlatformSerial = "5157F09EFDC096DE15EBE81A47057A7232F1B8E1";
     public required Plane Plane { get; init; }
     public required WebApplication Wx { get; init; }
     public required string WxUrl { get; init; }
@@ -135,8 +139,12 @@ public sealed class PayWorld : IAsyncDisposable
         File.WriteAllText(Path.Combine(dir, "mch.pem"), mch.ExportPkcs8PrivateKeyPem());
         File.WriteAllText(Path.Combine(dir, "mch_pub.pem"), mch.ExportSubjectPublicKeyInfoPem());
         File.WriteAllText(Path.Combine(dir, "wx_pub.pem"), wx.ExportSubjectPublicKeyInfoPem());
+        var cert = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=wxpay", wx, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        File.WriteAllText(Path.Combine(dir, "wx_cert.pem"), cert.ExportCertificatePem());
         var wxUrl = $"http://127.0.0.1:{Plane.FreePort()}";
         var stub = GarlaTix.WxPayStub.WxPayStub.Build(["--urls", wxUrl, "--MchPublicKeyPath", Path.Combine(dir, "mch_pub.pem"),
+            "--ApiV3Key", ApiV3Key, "--PlatformCertPath", Path.Combine(dir, "wx_cert.pem"), "--PlatformSerial", PlatformSerial,
             "--Logging:LogLevel:Default=Warning"]);
         await stub.StartAsync();
         var plane = await Plane.StartAsync(env: new()
@@ -159,7 +167,7 @@ public sealed class PayWorld : IAsyncDisposable
         (await new HttpClient().PostAsync($"{WxUrl}/stub/orders/{orderNo}/pay", null)).EnsureSuccessStatusCode();
 
     /// <summary>A payment callback as WeChat Pay sends it, signed with the WeChat Pay key.</summary>
-    public HttpRequestMessage Notify(string orderNo, string txn)
+    public HttpRequestMessage Notify(string orderNo, string txn, string serial = "PUB_KEY_ID_0114")
     {
         var plain = JsonSerializer.Serialize(new { out_trade_no = orderNo, transaction_id = txn, trade_state = "SUCCESS" });
         var nonce = "n0nce0123456";
@@ -178,7 +186,7 @@ public sealed class PayWorld : IAsyncDisposable
         req.Headers.Add("Wechatpay-Timestamp", ts);
         req.Headers.Add("Wechatpay-Nonce", nonce);
         req.Headers.Add("Wechatpay-Signature", sig);
-        req.Headers.Add("Wechatpay-Serial", "PUB_KEY_ID_0114");
+        req.Headers.Add("Wechatpay-Serial", serial);
         return req;
     }
 
@@ -234,6 +242,20 @@ public class PaymentTests
         Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(w.Notify(no, "4200-1"))).StatusCode);
         Assert.Equal(login.Expire + 86400, (await Setup.AdminGet(w.Plane, "/admin/users"))[0].GetProperty("expire").GetInt64());
         Assert.Equal("paid", (await http.GetFromJsonAsync<JsonElement>($"/api/payment/status/{no}")).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Notify_UnderThePlatformCertificatesSerial_IsAcceptedAndDeliversTheOrder()
+    {
+        await using var w = await PayWorld.StartAsync();
+        var login = await w.Account("certified");
+        using var http = w.Plane.Http();
+        var order = await (await http.PostAsJsonAsync("/api/payment/create-order", new { token = login.Token, plan = "trial", channel = "native" }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        var no = order.GetProperty("order_no").GetString()!;
+
+        Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(w.Notify(no, "4200-2", PayWorld.PlatformSerial))).StatusCode);
+        Assert.Equal(login.Expire + 86400, (await Setup.AdminGet(w.Plane, "/admin/users"))[0].GetProperty("expire").GetInt64());
     }
 
     [Fact]

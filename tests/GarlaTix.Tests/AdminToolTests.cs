@@ -222,22 +222,23 @@ public class AdminToolTests(PlaneFixture fx) : IClassFixture<PlaneFixture>
 public class AdminUnbindTests
 {
     [Fact]
-    public async Task UserUnbind_ClearsTheBoundMachine_AndTheNextHeartbeatForcesTheClientOff()
+    public async Task UserUnbind_LetsAnotherMachineLogIn_AndTheFirstMachinesNextHeartbeatIsRefused()
     {
         await using var p = await Plane.StartAsync();
         await Setup.OnlineNode(p);
         await Cli.Admin(p, "user", "add", "--name", "u-unbind", "--pass", "secret1");
         using var http = p.Http();
         var login = await (await Setup.Login(p, "u-unbind", "secret1")).Content.ReadFromJsonAsync<GarlaTix.Shared.LoginResponse>();
-        Assert.Contains("machine-A", (await Cli.Admin(p, "user", "list")).Output);
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await Setup.Login(p, "u-unbind", "secret1", "machine-B")).StatusCode);
 
         var (code, output) = await Cli.Admin(p, "user", "unbind", "u-unbind");
         Assert.Equal(0, code);
         Assert.Contains("\"ok\":true", output);
         Assert.DoesNotContain("machine-A", (await Cli.Admin(p, "user", "list")).Output);
+        (await Setup.Login(p, "u-unbind", "secret1", "machine-B")).EnsureSuccessStatusCode();
         var hb = await (await http.PostAsJsonAsync("/api/heartbeat", new GarlaTix.Shared.HeartbeatRequest(login!.Token, 0)))
             .Content.ReadFromJsonAsync<GarlaTix.Shared.HeartbeatResponse>();
         Assert.False(hb!.Ok);
-        Assert.Contains("机器码已解绑", hb.Reason);
+        Assert.Equal("已绑定其他机器", hb.Reason);
     }
 }

@@ -51,7 +51,7 @@ public static class Setup
     {
         NodeId = "node-1", ControlPlane = controlPlane, ListenPort = port, TunName = tunName, TunIp = "10.66.0.1",
         TunMask = "255.255.255.0", Mtu = 1380, NoTun = noTun, SetupNat = false, RelayUrl = relayUrl,
-        RelayKey = relayUrl is null ? null : Plane.NodeKey, NodeKey = Plane.NodeKey, LanSubnet = "127.0.0.0/24",
+        NodeKey = Plane.NodeKey, LanSubnet = "127.0.0.0/24",
     });
 
     public static string ClientConfig(Plane p, string card, string machine = "", bool noTun = true, string tunName = "gtxclient", string[]? extraGames = null) =>
