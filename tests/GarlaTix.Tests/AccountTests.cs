@@ -163,6 +163,11 @@ public sealed class PayWorld : IAsyncDisposable
         return (await (await Setup.Login(Plane, user, "secret1")).Content.ReadFromJsonAsync<LoginResponse>())!;
     }
 
+    /// <summary>The desktop client's WeChat order for a plan, as the control plane answers it.</summary>
+    public async Task<JsonElement> Order(LoginResponse login, string plan) =>
+        await (await Plane.Http().PostAsJsonAsync("/api/payment/create-order", new { token = login.Token, plan, channel = "native" }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+
     public async Task MarkPaid(string orderNo) =>
         (await new HttpClient().PostAsync($"{WxUrl}/stub/orders/{orderNo}/pay", null)).EnsureSuccessStatusCode();
 
@@ -207,8 +212,7 @@ public class PaymentTests
         await using var w = await PayWorld.StartAsync();
         var login = await w.Account("gamer");
         using var http = w.Plane.Http();
-        var order = await (await http.PostAsJsonAsync("/api/payment/create-order", new { token = login.Token, plan = "month", channel = "native" }))
-            .Content.ReadFromJsonAsync<JsonElement>();
+        var order = await w.Order(login, "month");
         var no = order.GetProperty("order_no").GetString()!;
         Assert.StartsWith("weixin://wxpay/bizpayurl?pr=", order.GetProperty("code_url").GetString());
         Assert.Equal("99.00", order.GetProperty("price_yuan").GetString());
@@ -228,9 +232,7 @@ public class PaymentTests
         await using var w = await PayWorld.StartAsync();
         var login = await w.Account("notified");
         using var http = w.Plane.Http();
-        var order = await (await http.PostAsJsonAsync("/api/payment/create-order", new { token = login.Token, plan = "trial", channel = "native" }))
-            .Content.ReadFromJsonAsync<JsonElement>();
-        var no = order.GetProperty("order_no").GetString()!;
+        var no = (await w.Order(login, "trial")).GetProperty("order_no").GetString()!;
 
         var tampered = w.Notify(no, "4200-1");
         var body = await tampered.Content!.ReadAsStringAsync();
@@ -250,9 +252,7 @@ public class PaymentTests
         await using var w = await PayWorld.StartAsync();
         var login = await w.Account("certified");
         using var http = w.Plane.Http();
-        var order = await (await http.PostAsJsonAsync("/api/payment/create-order", new { token = login.Token, plan = "trial", channel = "native" }))
-            .Content.ReadFromJsonAsync<JsonElement>();
-        var no = order.GetProperty("order_no").GetString()!;
+        var no = (await w.Order(login, "trial")).GetProperty("order_no").GetString()!;
 
         Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(w.Notify(no, "4200-2", PayWorld.PlatformSerial))).StatusCode);
         Assert.Equal(login.Expire + 86400, (await Setup.AdminGet(w.Plane, "/admin/users"))[0].GetProperty("expire").GetInt64());
