@@ -91,10 +91,11 @@ public static partial class ControlPlaneHost
 
         var secretPath = Path.Combine(AppContext.BaseDirectory, "secret.key");
         // A secret.key file takes precedence over the environment variable, and its contents are
-        // trimmed so a trailing newline does not change the derived keys.
+        // trimmed so a trailing newline does not change the derived keys. With neither, a random
+        // secret is written to secret.key, so no deployment runs on a secret known from the code.
         var baseSecretForKeys = File.Exists(secretPath)
             ? File.ReadAllText(secretPath).Trim()
-            : Environment.GetEnvironmentVariable("NETLINK_HMAC_SECRET") ?? NetworkSettings.DefaultHmacSecret;
+            : Environment.GetEnvironmentVariable("NETLINK_HMAC_SECRET") ?? NewSecretFile(secretPath);
         // Both keys come from one base secret with different labels, so a node key can never be
         // used where only the admin key is accepted.
         var adminKey = SharedKey.Derive(baseSecretForKeys, "admin-plane");
@@ -110,10 +111,12 @@ public static partial class ControlPlaneHost
 
         builder.WebHost.ConfigureKestrel(k =>
         {
-            k.ListenAnyIP(listenPort, lo =>
-            {
-                lo.UseHttps(o => o.ServerCertificateSelector = (_, name) => SelectCertificate(name));
-            });
+            // Without a certificate that loaded there is no HTTPS port (the selector has nothing to choose).
+            if (tlsEnabled)
+                k.ListenAnyIP(listenPort, lo =>
+                {
+                    lo.UseHttps(o => o.ServerCertificateSelector = (_, name) => SelectCertificate(name));
+                });
             // The plain HTTP port is always the HTTPS port plus one, for example 8443 becomes
             // 8444.
             k.ListenAnyIP(listenPort + 1);
@@ -287,5 +290,13 @@ public static partial class ControlPlaneHost
         app.MapGet("/admin/relay", h.RelayStatus);
         _ = h.WatchCertificateExpiry();
         return app;
+    }
+
+    private static string NewSecretFile(string path)
+    {
+        var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+        File.WriteAllText(path, secret);
+        Console.WriteLine($"[密钥] 未配置 secret.key 或 NETLINK_HMAC_SECRET，已生成随机密钥：{path}");
+        return secret;
     }
 }

@@ -58,7 +58,7 @@ public sealed class RelayHost
                 if (hello is null || hello.t != "hello" || string.IsNullOrWhiteSpace(hello.node))
                 { await CloseAsync(ws, "bad hello"); return; }
                 if (!string.Equals(hello.key, _adminKey, StringComparison.Ordinal) &&
-                    !string.Equals(hello.key, _compatKey, StringComparison.Ordinal))
+                    (_compatKey is null || !string.Equals(hello.key, _compatKey, StringComparison.Ordinal)))
                 {
                     await SendJsonAsync(ws, new RelayFrame("error", null, null, 0, null, "relay key 不正确"), ctx.RequestAborted);
                     await CloseAsync(ws, "auth failed"); return;
@@ -84,9 +84,14 @@ public sealed class RelayHost
                 await SendJsonAsync(ws, new RelayFrame("ready", nodeId, null, port, null, null), ctx.RequestAborted);
                 _log($"穿透节点上线 {nodeId} → 公网 UDP {port}");
 
-                var pump = Task.Run(() => UdpPumpAsync(relay, ctx.RequestAborted), ctx.RequestAborted);
+                // 节点关闭 WS 后停掉 UDP 收包，回复关闭帧，端口随即释放
+                using var stop = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted);
+                var pump = Task.Run(() => UdpPumpAsync(relay, stop.Token), ctx.RequestAborted);
                 await ReceiveLoopAsync(relay, ctx.RequestAborted);
+                stop.Cancel();
                 await pump;
+                if (ws.State == WebSocketState.CloseReceived)
+                    await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
             }
             catch (Exception ex) { _log("穿透通道异常: " + ex.Message); }
             finally

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using GarlaTix.Shared;
 using Xunit;
 
 namespace GarlaTix.Tests;
@@ -43,6 +44,26 @@ public class ControlPlaneStartTests
         using var https = new HttpClient(handler);
         var tls = await https.GetFromJsonAsync<JsonElement>($"https://localhost:{plane.TlsPort}/api/health");
         Assert.True(tls.GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Start_WithoutSecretOrCertificate_WritesARandomSecretKey_AndOpensNoHttpsPort()
+    {
+        var secretFile = Path.Combine(AppContext.BaseDirectory, "secret.key");
+        File.Delete(secretFile);
+        try
+        {
+            await using var plane = await Plane.StartAsync(env: new() { ["NETLINK_HMAC_SECRET"] = null });
+            var written = File.ReadAllText(secretFile).Trim();
+            using var demoKeyed = plane.Http(SharedKey.Derive(NetworkSettings.DefaultHmacSecret, "admin-plane"));
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await demoKeyed.GetAsync("/admin/users")).StatusCode);
+            using var keyed = plane.Http(SharedKey.Derive(written, "admin-plane"));
+            (await keyed.GetAsync("/admin/users")).EnsureSuccessStatusCode();
+
+            using var tcp = new System.Net.Sockets.TcpClient();
+            await Assert.ThrowsAsync<System.Net.Sockets.SocketException>(() => tcp.ConnectAsync("127.0.0.1", plane.TlsPort));
+        }
+        finally { File.Delete(secretFile); }
     }
 
     [Fact]
