@@ -96,7 +96,8 @@ public sealed class GameWatcher : IDisposable
 
     public IReadOnlyCollection<string> CurrentRoutes
     {
-        // This returns a snapshot. Writes to _routed happen under _gate, not under _routed itself.
+        // This returns a snapshot. Writes to _routed also take the _routed lock, so a read never meets
+        // a tick's add or clear half done (and the UI does not wait for a whole tick under _gate).
         get { lock (_routed) return _routed.ToArray(); }
     }
 
@@ -136,6 +137,7 @@ public sealed class GameWatcher : IDisposable
             // of overlapping with it, and Dispose waits for a running tick to finish.
             lock (_gate)
             {
+                if (_disposed) return;   // Dispose ran while this tick waited for _gate: add nothing after its cleanup
                 // 找出正在运行的游戏（匹配已知进程名），同时取其进程 ID 用于定位连接
                 var names = new List<string>();
                 var pids = new List<int>();
@@ -220,7 +222,7 @@ public sealed class GameWatcher : IDisposable
         if (_routed.Contains(key)) return;
         if (Run("route", "add", ip, "mask", mask, _gateway, "metric", "1") == 0)
         {
-            _routed.Add(key);
+            lock (_routed) _routed.Add(key);
             RoutesChanged?.Invoke(_routed.Count);
         }
     }
@@ -234,7 +236,7 @@ public sealed class GameWatcher : IDisposable
             // fails.
             Run("route", "delete", p[0], "mask", p[1], _gateway);
         }
-        _routed.Clear();
+        lock (_routed) _routed.Clear();
         RoutesChanged?.Invoke(0);
     }
 
@@ -272,7 +274,7 @@ public sealed class GameWatcher : IDisposable
                 // IPAddress(long) constructor expects.
                 var ip = new IPAddress(row.RemoteAddr).ToString();
                 if (ip.StartsWith("127.") || ip == "0.0.0.0") continue;
-                if (ip.StartsWith("10.") || ip.StartsWith("192.168.") || ip.StartsWith("172.")) continue;
+                if (ip.StartsWith("10.") || ip.StartsWith("192.168.") || (ip.StartsWith("172.") && int.Parse(ip.Split('.')[1]) is >= 16 and <= 31)) continue;
                 set.Add(ip);
             }
         }

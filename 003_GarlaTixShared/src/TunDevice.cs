@@ -152,9 +152,11 @@ public sealed class TunDevice : IDisposable
         };
         foreach (var arg in args) psi.ArgumentList.Add(arg ?? "");
         using var p = System.Diagnostics.Process.Start(psi);
-        // Exit code and output are never read, so a failed netsh command goes unnoticed; a process
-        // still running after 10 seconds is left running.
+        // A failed netsh command throws with its error output, so no caller takes the address, MTU
+        // or DNS as set; a process still running after 10 seconds is left running.
         p?.WaitForExit(10_000);
+        if (p is { HasExited: true, ExitCode: not 0 })
+            throw new InvalidOperationException($"{file} {string.Join(" ", args)}: {p.StandardError.ReadToEnd().Trim()}");
     }
 
     public void Dispose()

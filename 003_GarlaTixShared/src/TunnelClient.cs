@@ -84,29 +84,33 @@ public sealed class TunnelClient
         }
         catch { /* 拉取失败不影响主流程，沿用内置规则 */ }
 
-        if (!_cfg.NoTun)
+        try
         {
-            _tun = TunDevice.Create(_cfg.TunName, Lang.T("tun.desc"));
-            _tun.SetAddress(_tunIp, "255.255.255.0", _mtu);
-            Emit($"虚拟网卡 {_cfg.TunName} = {_tunIp}/24 mtu={_mtu}");
+            if (!_cfg.NoTun)
+            {
+                _tun = TunDevice.Create(_cfg.TunName, Lang.T("tun.desc"));
+                _tun.SetAddress(_tunIp, "255.255.255.0", _mtu);
+                Emit($"虚拟网卡 {_cfg.TunName} = {_tunIp}/24 mtu={_mtu}");
 
-            // 进程感知：检测到游戏启动后自动起 TUN + 握手 + 路由（纯用户态加速器）
-            _watcher = new GameWatcher(_cfg.Gateway, l => Emit(l), _cfg.ExtraGames);
-            _watcher.GamesChanged += list => GamesChanged?.Invoke(list);
-            _watcher.RoutesChanged += n => RouteCountChanged?.Invoke(n);
-            _watcher.Start(cidrs);
-            Emit("进程加速已就绪：三角洲行动 / 无畏契约 / 穿越火线（启动游戏后自动接管）");
-        }
-        else
-            Emit("no-tun 模式：只验证协议，不创建网卡/路由");
+                // 进程感知：检测到游戏启动后自动起 TUN + 握手 + 路由（纯用户态加速器）
+                _watcher = new GameWatcher(_cfg.Gateway, l => Emit(l), _cfg.ExtraGames);
+                _watcher.GamesChanged += list => GamesChanged?.Invoke(list);
+                _watcher.RoutesChanged += n => RouteCountChanged?.Invoke(n);
+                _watcher.Start(cidrs);
+                Emit("进程加速已就绪：三角洲行动 / 无畏契约 / 穿越火线（启动游戏后自动接管）");
+            }
+            else
+                Emit("no-tun 模式：只验证协议，不创建网卡/路由");
 
-        _udp = new UdpClient(0) { Client = { ReceiveBufferSize = 4 * 1024 * 1024 } };   // 4MB 接收缓冲，大包低丢包
-        if (!await HelloAsync(login.Token, ct))
-        {
-            Emit("与节点握手失败");
-            Cleanup();
-            return 3;
+            _udp = new UdpClient(0) { Client = { ReceiveBufferSize = 4 * 1024 * 1024 } };   // 4MB 接收缓冲，大包低丢包
+            if (!await HelloAsync(login.Token, ct))
+            {
+                Emit("与节点握手失败");
+                Cleanup();
+                return 3;
+            }
         }
+        catch { Cleanup(); throw; }   // 建网卡/设地址/发握手出错：同样释放网卡、监测器与 UDP
         Connected = true;
         Emit($"隧道已建立 session={Convert.ToHexString(_sessionId)}");
 
@@ -182,12 +186,10 @@ public sealed class TunnelClient
 
     // ===== 握手 + 路由安装 =====
 
+    // 只走 ECDH 握手，不回退旧版一阶段握手：其密钥只由明文的 nonce 与令牌派生，丢掉加密应答就能逼出降级。
     private async Task<bool> HelloAsync(string token, CancellationToken ct)
     {
-        if (await HelloEcdhAsync(token, ct))
-            return true;
-        Emit("节点未启用加密握手，回退兼容模式");
-        return await HelloLegacyAsync(token, ct);   // 兼容旧版节点的一阶段握手
+        return await HelloEcdhAsync(token, ct);
     }
 
     /// <summary>新版：ECDH-P256 握手。Hello(0x12) → 节点以同类型回应并携带服务端临时公钥 → 双方派生会话密钥。</summary>
@@ -198,10 +200,10 @@ public sealed class TunnelClient
         var pub = eph.PublicKey;
         var hello = Protocol.BuildHelloEcdh(nonceC, pub, token);
 
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeout.CancelAfter(TimeSpan.FromSeconds(5));
         for (var attempt = 0; attempt < 2; attempt++)
         {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);   // 每次发送各等 5 秒，超时重发
+            timeout.CancelAfter(TimeSpan.FromSeconds(5));
             await _udp!.SendAsync(hello, hello.Length, _node!);
             try
             {
@@ -229,7 +231,7 @@ public sealed class TunnelClient
                     return true;
                 }
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) { if (ct.IsCancellationRequested) break; }
         }
         return false;
     }
@@ -435,10 +437,10 @@ public sealed class TunnelClient
                 if (hb is not null && hb.CidrVer != _cidrVer)
                 {
                     Emit($"分流表更新 v{_cidrVer} -> v{hb.CidrVer}");
-                    _cidrVer = hb.CidrVer;
-                    var cidrs = await GetCidrsAsync(_cidrVer);
+                    var cidrs = await GetCidrsAsync(hb.CidrVer);
                     if (cidrs is not null)
                     {
+                        _cidrVer = hb.CidrVer;
                         if (_tun is not null)   // 未创建网卡时不动路由
                         {
                             RemoveRoutes();

@@ -48,7 +48,7 @@ public static class NodeHost
             if (!string.IsNullOrWhiteSpace(cfg.TunIp))
             {
                 var parts2 = cfg.TunIp.Split('.');
-                if (parts2.Length == 4) prefix2 = $"{parts2[0]}.{parts2[1]}.{parts2[2]}.0/24";
+                if (parts2.Length == 4) prefix2 = NodeServer.CidrOfPublic(cfg.TunIp, cfg.TunMask);
             }
             var (code, log) = NatSetup.ApplyVerbose(prefix2, cfg.TunName);
             Console.WriteLine(log);
@@ -106,8 +106,8 @@ public static class NodeHost
                     if (!cp.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
                         !cp.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                         cp = "https://" + cp;
-                    await http.PostAsJsonAsync(cp + "/api/node/relay", new { cfg.NodeId, port });
-                    Console.WriteLine($"公网端口 {port} 已回写控制面");
+                    var r = await http.PostAsJsonAsync(cp + "/api/node/relay", new { cfg.NodeId, port });
+                    Console.WriteLine(r.IsSuccessStatusCode ? $"公网端口 {port} 已回写控制面" : $"回写失败: HTTP {(int)r.StatusCode}");
                 }
                 catch (Exception ex)
                 {

@@ -105,8 +105,8 @@ public sealed class NodeServer : IDisposable {
             case 0x11:
                 await HandleHelloEcdhAsync(data, from);
                 break;
-            case 0x01: // 握手
-                await HandleHelloAsync(data, from);
+            case 0x01: // 旧版握手：密钥只由明文 nonce 与令牌派生，旁观者即可解密，不再受理
+                await SendToAsync(from, Protocol.BuildError("请升级客户端（需加密握手）"));
                 break;
             case 0x03: // 数据
                 HandleData(data, from);
@@ -252,14 +252,14 @@ public sealed class NodeServer : IDisposable {
             return;
         var id = Convert.ToHexString(data, 1, 8);
         if (!_byId.TryGetValue(id, out var s)) {
-            _dropPackets++;
+            Interlocked.Increment(ref _dropPackets);
             return;
         }
         // 端点匹配：IPEndPoint 只比较 IP、不比端口；中继模式下 from 是 string（内网穿透的客户端 key），按字符串比较。
         bool endpointOk = s.Client is IPEndPoint ie1 && from is IPEndPoint ie2 ? ie1.Address.Equals(ie2.Address)
             : s.Client is string ts1 && from is string ts2 ? ts1 == ts2 : false;
         if (!endpointOk) {
-            _dropPackets++;
+            Interlocked.Increment(ref _dropPackets);
             return;
         }
         uint seq = ((uint)data[9] << 24) | ((uint)data[10] << 16) | ((uint)data[11] << 8) | data[12];
@@ -272,15 +272,26 @@ public sealed class NodeServer : IDisposable {
         var aad = BuildAad(s.Id, seq);
         var plain = Crypto.AesGcmDecrypt(s.KeyC2S, nonce, ct, tag, aad);
         if (plain == null) {
-            _dropPackets++;
+            Interlocked.Increment(ref _dropPackets);
             return;
         }
-        s.SeqRecv = Math.Max(s.SeqRecv, seq);
+        // 防重放：64 序号滑动窗口，窗口内未见过的乱序包照收，重复或过旧的丢弃
+        if (seq <= s.SeqRecv) {
+            var bit = s.SeqRecv - seq < 64 ? 1UL << (int)(s.SeqRecv - seq) : 0;
+            if (bit == 0 || (s.SeenSeqs & bit) != 0) {
+                Interlocked.Increment(ref _dropPackets);
+                return;
+            }
+            s.SeenSeqs |= bit;
+        } else {
+            s.SeenSeqs = seq - s.SeqRecv >= 64 ? 1UL : (s.SeenSeqs << (int)(seq - s.SeqRecv)) | 1UL;
+            s.SeqRecv = seq;
+        }
         s.LastSeen = Environment.TickCount64;
-        _rxPackets++;
+        Interlocked.Increment(ref _rxPackets);
         s.BytesIn += plain.Length;
         if (_tun != null && !_tun.Send(plain, plain.Length))
-            _dropPackets++;
+            Interlocked.Increment(ref _dropPackets);
     }
 
     private static byte[] BuildAad(byte[] sessionId, uint seq) {
@@ -320,7 +331,7 @@ public sealed class NodeServer : IDisposable {
             var (ct2, tag) = Crypto.AesGcmEncrypt(s.KeyS2C, nonce, pkt.AsSpan(0, n).ToArray(), aad);
             var frame = Protocol.BuildData(s.Id, seq, nonce, ct2, tag);
             _ = SendToAsync(s.Client, frame);
-            _txPackets++;
+            Interlocked.Increment(ref _txPackets);
             s.BytesOut += frame.Length;
         }
     }
@@ -444,9 +455,8 @@ public sealed class NodeServer : IDisposable {
                     if (_byId.TryRemove(kv.Key, out var expired)) {
                         if (_byTunIp.TryGetValue(expired.TunIp, out var curKey) && curKey == kv.Key)
                             _byTunIp.TryRemove(expired.TunIp, out _);
+                        Emit($"会话超时回收 card={expired.Card} ip={IpUtil.ToIpString(expired.TunIp)}");
                     }
-                    _byTunIp.TryRemove(expired.TunIp, out _);
-                    Emit($"会话超时回收 card={expired.Card} ip={IpUtil.ToIpString(expired.TunIp)}");
                 }
             }
         }
@@ -530,6 +540,7 @@ public sealed class NodeServer : IDisposable {
         public required byte[] KeyC2S;
         public required byte[] KeyS2C;
         public uint SeqRecv;
+        public ulong SeenSeqs;   // 最近 64 个收序号的位图（bit0 = SeqRecv）
         public uint SeqSend;
         public long BytesIn, BytesOut;
         public long LastSeen = Environment.TickCount64;

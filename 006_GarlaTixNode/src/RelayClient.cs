@@ -84,6 +84,7 @@ public sealed class RelayClient : IRelayLink, IAsyncDisposable
                     _log($"穿透握手失败：{LastError}");
                     await CloseAsync();
                     await Task.Delay(TimeSpan.FromSeconds(backoff), ct);
+                    backoff = Math.Min(30, backoff * 2);
                     continue;
                 }
                 if (reply.t == "ready" && reply.port > 0)

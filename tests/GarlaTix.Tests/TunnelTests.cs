@@ -57,11 +57,11 @@ public static class Setup
     public static string ClientConfig(Plane p, string card, string machine = "", bool noTun = true, string tunName = "gtxclient", string[]? extraGames = null) =>
         Json(new ClientConfig(p.Url, card, machine, tunName, "10.66.0.1", noTun, 5, extraGames));
 
-    /// <summary>A node program on loopback, registered and past its first heartbeat.</summary>
-    public static async Task<Proc> LocalNode(Plane p)
+    /// <summary>A node program on loopback, registered (at its port, or at the endpoint given) and past its first heartbeat.</summary>
+    public static async Task<Proc> LocalNode(Plane p, int? nodePort = null, string? endpoint = null)
     {
-        var port = Plane.FreePort(SocketType.Dgram);
-        await AddNode(p, "node-1", "127.0.0.1:" + port);
+        var port = nodePort ?? Plane.FreePort(SocketType.Dgram);
+        await AddNode(p, "node-1", endpoint ?? "127.0.0.1:" + port);
         var node = new Proc("GarlaTix.Node", ["--config", NodeConfig(p.Url, port), "--no-tun"]);
         await node.WaitForAsync("心跳上报");
         return node;
@@ -69,6 +69,45 @@ public static class Setup
 
     public static async Task<JsonElement> AdminGet(Plane p, string path) =>
         await p.Http(Plane.AdminKey).GetFromJsonAsync<JsonElement>(path);
+}
+
+/// <summary>A UDP link in front of a node on loopback that loses or repeats the client's datagrams as a test says.</summary>
+public sealed class UdpLink : IDisposable
+{
+    private readonly UdpClient _front = new(new IPEndPoint(IPAddress.Loopback, 0));
+    private readonly UdpClient _back = new(new IPEndPoint(IPAddress.Loopback, 0));
+    private readonly CancellationTokenSource _cts = new();
+    public string Endpoint => _front.Client.LocalEndPoint!.ToString()!;
+
+    /// <param name="copies">how often the client's n-th datagram (from 1) goes on to the node: 0 loses it.</param>
+    public UdpLink(int nodePort, Func<int, byte[], int> copies)
+    {
+        IPEndPoint? client = null;
+        _ = Task.Run(async () =>
+        {
+            for (var n = 1; ; n++)
+            {
+                var r = await _front.ReceiveAsync(_cts.Token);
+                client = r.RemoteEndPoint;
+                for (var i = copies(n, r.Buffer); i > 0; i--) await _back.SendAsync(r.Buffer, new IPEndPoint(IPAddress.Loopback, nodePort));
+            }
+        });
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var r = await _back.ReceiveAsync(_cts.Token);
+                if (client != null) await _front.SendAsync(r.Buffer, client);
+            }
+        });
+    }
+
+    public void Dispose()
+    {
+        _cts.Cancel();
+        _front.Dispose();
+        _back.Dispose();
+    }
 }
 
 public class TunnelTests
@@ -94,6 +133,75 @@ public class TunnelTests
         node.Interrupt();
         Assert.Equal(0, await node.ExitAsync());
         Assert.Matches(@"退出：rx=\d+ tx=\d+ drop=\d+", node.Output);
+    }
+
+    [Fact]
+    public async Task EcdhHello_LostOnce_IsSentAgain_AndTheTunnelStillUsesEcdhKeys()
+    {
+        await using var p = await Plane.StartAsync();
+        var nodePort = Plane.FreePort(SocketType.Dgram);
+        using var link = new UdpLink(nodePort, (n, _) => n == 1 ? 0 : 1);
+        using var node = await Setup.LocalNode(p, nodePort, link.Endpoint);
+        using var client = new Proc("GarlaTix.Client", ["--config", Setup.ClientConfig(p, await Setup.Card(p)), "--no-tun"]);
+        await client.WaitForAsync("隧道已建立", 30);
+        Assert.Contains("加密握手完成（ECDH-P256）", client.Output);
+    }
+
+    [Fact]
+    public async Task EcdhHello_NeverAnswered_FailsWithoutFallingBack_AndTheNodeRefusesTheOneStageHello()
+    {
+        await using var p = await Plane.StartAsync();
+        var nodePort = Plane.FreePort(SocketType.Dgram);
+        using var link = new UdpLink(nodePort, (_, d) => d[0] == Protocol.HelloEcdh ? 0 : 1);
+        using var node = await Setup.LocalNode(p, nodePort, link.Endpoint);
+        var card = await Setup.Card(p);
+        using (var client = new Proc("GarlaTix.Client", ["--config", Setup.ClientConfig(p, card, "machine-L"), "--no-tun"]))
+        {
+            Assert.Equal(3, await client.ExitAsync(40));
+            Assert.Contains("与节点握手失败", client.Output);
+        }
+
+        // The one-stage hello, whose keys come only from what it sends in clear, gets an error back.
+        var login = await (await p.Http().PostAsJsonAsync("/api/login", new LoginRequest(card, "machine-L", "1.0.0")))
+            .Content.ReadFromJsonAsync<LoginResponse>();
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        await udp.SendAsync(Protocol.BuildHello(Crypto.RandomBytes(16), login!.Token), new IPEndPoint(IPAddress.Loopback, nodePort));
+        using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        Assert.Equal(Protocol.Error, (await udp.ReceiveAsync(wait.Token)).Buffer[0]);
+    }
+
+    [Fact]
+    public async Task DataFrames_ArrivingTwice_AreTakenOnceAndTheRepeatsDropped()
+    {
+        await using var p = await Plane.StartAsync();
+        var nodePort = Plane.FreePort(SocketType.Dgram);
+        using var link = new UdpLink(nodePort, (_, d) => d[0] == Protocol.Data ? 2 : 1);
+        using var node = await Setup.LocalNode(p, nodePort, link.Endpoint);
+        using var client = new Proc("GarlaTix.Client", ["--config", Setup.ClientConfig(p, await Setup.Card(p), noTun: false, tunName: "gtxtwice")]);
+        await client.WaitForAsync("隧道已建立");
+        using var ping = new Ping();
+        for (var i = 0; i < 3; i++) await ping.SendPingAsync(IPAddress.Parse("10.66.0.1"), 300);
+
+        client.Interrupt();
+        await client.ExitAsync();
+        await Task.Delay(300);
+        node.Interrupt();
+        await node.ExitAsync();
+        var tx = long.Parse(System.Text.RegularExpressions.Regex.Match(client.Output, @"退出：rx=\d+ tx=(\d+)").Groups[1].Value);
+        var rxDrop = System.Text.RegularExpressions.Regex.Match(node.Output, @"退出：rx=(\d+) tx=\d+ drop=(\d+)");
+        Assert.True(tx >= 3, client.Output);
+        Assert.Equal(tx, long.Parse(rxDrop.Groups[1].Value));
+        Assert.Equal(tx, long.Parse(rxDrop.Groups[2].Value));
+    }
+
+    [Fact]
+    public async Task Hello_ThatCannotBeSent_StillTakesTheTunDeviceDown()
+    {
+        Environment.SetEnvironmentVariable("PATH", Proc.PathWithStubs);
+        var client = new TunnelClient(new ClientConfig("http://127.0.0.1:1", "", "m", "gtxnosend", "10.66.0.1", false, 5)) { EchoToConsole = false };
+        var session = new LoginResponse("v1.a.b", 0, "10.66.0.2", new NodeInfo("node-1", "127.0.0.1:0", ""), 0, 1380);
+        await Assert.ThrowsAsync<SocketException>(() => client.RunAsync(CancellationToken.None, session));
+        Assert.Throws<InvalidOperationException>(() => Proc.Sh("ip", "link", "show", "gtxnosend"));
     }
 
     [Theory]
