@@ -66,7 +66,7 @@ public sealed partial class MainForm : Form
         var plans = new[] { ("trial", "体验卡 1 天", 1, "￥9.9"), ("month", "月卡 30 天", 30, "￥99"), ("quarter", "季卡 90 天", 90, "￥199") };
         var panel = new DimPanel { Left = 0, Top = 38, Width = ClientSize.Width, Height = ClientSize.Height - 38 };
         var card = new Panel { Width = 336, Height = 486, BackColor = Surface };
-        card.Paint += (_, e) => e.Graphics.DrawRectangle(new Pen(Line), 0, 0, card.Width - 1, card.Height - 1);
+        card.Paint += (_, e) => { using var pen = new Pen(Line); e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1); };
         var title = new Label { Text = "微信充值", Left = 0, Top = 12, Width = 336, Height = 26,
             TextAlign = ContentAlignment.MiddleCenter, ForeColor = TextMain, Font = Fonts.Ui(12f, FontStyle.Bold) };
         var close = new CloseGlyph { Left = 298, Top = 10, Width = 26, Height = 26 };
@@ -277,7 +277,7 @@ public sealed partial class MainForm : Form
             }
             _accountPanel = new DimPanel { Left = 0, Top = 38, Width = ClientSize.Width, Height = ClientSize.Height - 38, Visible = false };
             var card = new Panel { Width = 304, Height = 490, BackColor = Surface };
-            card.Paint += (_, e) => e.Graphics.DrawRectangle(new Pen(Line), 0, 0, card.Width - 1, card.Height - 1);
+            card.Paint += (_, e) => { using var pen = new Pen(Line); e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1); };
 
             var title = new Label { Text = Lang.T("uc.title"), Left = 0, Top = 22, Width = 304, Height = 26,
                 TextAlign = ContentAlignment.MiddleCenter, ForeColor = TextMain, Font = Fonts.Ui(12.5f, FontStyle.Bold) };

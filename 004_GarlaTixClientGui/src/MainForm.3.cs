@@ -54,7 +54,7 @@ public sealed partial class MainForm : Form
         {
             _confirmPanel = new DimPanel { Left = 0, Top = 38, Width = ClientSize.Width, Height = ClientSize.Height - 38, Visible = false };
             var card = new Panel { Width = 304, Height = 196, BackColor = Surface };
-            card.Paint += (_, e) => e.Graphics.DrawRectangle(new Pen(Line), 0, 0, card.Width - 1, card.Height - 1);
+            card.Paint += (_, e) => { using var pen = new Pen(Line); e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1); };
             var titleLabel = new Label { Left = 0, Top = 20, Width = 304, Height = 24, ForeColor = TextMain, TextAlign = ContentAlignment.MiddleCenter, Font = Fonts.Ui(11.5F, FontStyle.Bold) };
             var msgLabel = new Label { Left = 0, Top = 50, Width = 304, Height = 36, ForeColor = TextSub, TextAlign = ContentAlignment.MiddleCenter, Font = Fonts.Ui(8.5F) };
             var ok = new FlatButton(Lang.T("common.ok")) { Left = 22, Top = 98, Width = 268, Height = 40, IsPrimary = true };
@@ -212,6 +212,14 @@ public sealed partial class MainForm : Form
         var timer = new System.Windows.Forms.Timer { Interval = 16 };
         timer.Tick += (_, _) =>
         {
+            if (splash.IsDisposed)
+            {
+                // 新对话框已在这层遮罩上打开并释放了旧卡片：淡出就此结束，不再隐藏遮罩
+                timer.Stop();
+                timer.Dispose();
+                bmp.Dispose();
+                return;
+            }
             step++;
             double pr = Math.Min(1.0, step / 10.0);
             double eased = pr * pr;
@@ -310,11 +318,12 @@ public sealed partial class MainForm : Form
             Controls.Add(_inputPanel);
         }
         _inputPanel.SetBounds(0, 38, ClientSize.Width, ClientSize.Height - 38);
+        for (int i = _inputPanel.Controls.Count - 1; i >= 0; i--) _inputPanel.Controls[i].Dispose();   // 上一张卡片连同其控件一并释放
         _inputPanel.Controls.Clear();
         int rowH = 62;
         int height = 54 + fields.Length * rowH + 14 + 42 + 16;
         var card = new Panel { Width = 304, Height = height, BackColor = Surface };
-        card.Paint += (_, e) => e.Graphics.DrawRectangle(new Pen(Line), 0, 0, card.Width - 1, card.Height - 1);
+        card.Paint += (_, e) => { using var pen = new Pen(Line); e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1); };
         var titleLab = new Label { Text = title, Left = 0, Top = 16, Width = 304, Height = 26, TextAlign = ContentAlignment.MiddleCenter, ForeColor = TextMain, Font = Fonts.Ui(12F, FontStyle.Bold) };
         card.Controls.Add(titleLab);
         var boxes = new List<TextBox>();
@@ -323,7 +332,7 @@ public sealed partial class MainForm : Form
         {
             var lab = new Label { Text = labText, Left = 26, Top = y, Width = 252, Height = 16, ForeColor = TextSub, Font = Fonts.Ui(8F) };
             var wrap = new Panel { Left = 26, Top = y + 18, Width = 252, Height = 34, BackColor = Bg };
-            wrap.Paint += (_, e) => e.Graphics.DrawRectangle(new Pen(Line), 0, 0, wrap.Width - 1, wrap.Height - 1);
+            wrap.Paint += (_, e) => { using var pen = new Pen(Line); e.Graphics.DrawRectangle(pen, 0, 0, wrap.Width - 1, wrap.Height - 1); };
             var box = new TextBox { BorderStyle = BorderStyle.None, BackColor = Bg, ForeColor = TextMain, Font = Fonts.Ui(9.5F), Text = val };
             box.SetBounds(9, 9, 234, 20);
             wrap.Controls.Add(box);

@@ -98,7 +98,7 @@ public sealed partial class MainForm : Form
         Controls.Add(_loginPage);
         Controls.Add(_mainPage);
         _mainPage.Visible = false;
-        Paint += (_, e) => e.Graphics.DrawRectangle(new Pen(Line), 0, 0, Width - 1, Height - 1);
+        Paint += (_, e) => { using var pen = new Pen(Line); e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1); };
 
         _timer.Tick += (_, _) => RefreshStatus();
 
