@@ -57,11 +57,11 @@ public static class Setup
     public static string ClientConfig(Plane p, string card, string machine = "", bool noTun = true, string tunName = "gtxclient", string[]? extraGames = null) =>
         Json(new ClientConfig(p.Url, card, machine, tunName, "10.66.0.1", noTun, 5, extraGames));
 
-    /// <summary>A node program on loopback, registered (at its port, or at the endpoint given) and past its first heartbeat.</summary>
-    public static async Task<Proc> LocalNode(Plane p, int? nodePort = null, string? endpoint = null)
+    /// <summary>A node program on loopback, registered (at its port, or behind the link given) and past its first heartbeat.</summary>
+    public static async Task<Proc> LocalNode(Plane p, UdpLink? link = null)
     {
-        var port = nodePort ?? Plane.FreePort(SocketType.Dgram);
-        await AddNode(p, "node-1", endpoint ?? "127.0.0.1:" + port);
+        var port = link?.NodePort ?? Plane.FreePort(SocketType.Dgram);
+        await AddNode(p, "node-1", link?.Endpoint ?? "127.0.0.1:" + port);
         var node = new Proc("GarlaTix.Node", ["--config", NodeConfig(p.Url, port), "--no-tun"]);
         await node.WaitForAsync("心跳上报");
         return node;
@@ -78,9 +78,10 @@ public sealed class UdpLink : IDisposable
     private readonly UdpClient _back = new(new IPEndPoint(IPAddress.Loopback, 0));
     private readonly CancellationTokenSource _cts = new();
     public string Endpoint => _front.Client.LocalEndPoint!.ToString()!;
+    public int NodePort { get; } = Plane.FreePort(SocketType.Dgram);
 
     /// <param name="copies">how often the client's n-th datagram (from 1) goes on to the node: 0 loses it.</param>
-    public UdpLink(int nodePort, Func<int, byte[], int> copies)
+    public UdpLink(Func<int, byte[], int> copies)
     {
         IPEndPoint? client = null;
         _ = Task.Run(async () =>
@@ -89,7 +90,7 @@ public sealed class UdpLink : IDisposable
             {
                 var r = await _front.ReceiveAsync(_cts.Token);
                 client = r.RemoteEndPoint;
-                for (var i = copies(n, r.Buffer); i > 0; i--) await _back.SendAsync(r.Buffer, new IPEndPoint(IPAddress.Loopback, nodePort));
+                for (var i = copies(n, r.Buffer); i > 0; i--) await _back.SendAsync(r.Buffer, new IPEndPoint(IPAddress.Loopback, NodePort));
             }
         });
         _ = Task.Run(async () =>
@@ -139,9 +140,8 @@ public class TunnelTests
     public async Task EcdhHello_LostOnce_IsSentAgain_AndTheTunnelStillUsesEcdhKeys()
     {
         await using var p = await Plane.StartAsync();
-        var nodePort = Plane.FreePort(SocketType.Dgram);
-        using var link = new UdpLink(nodePort, (n, _) => n == 1 ? 0 : 1);
-        using var node = await Setup.LocalNode(p, nodePort, link.Endpoint);
+        using var link = new UdpLink((n, _) => n == 1 ? 0 : 1);
+        using var node = await Setup.LocalNode(p, link);
         using var client = new Proc("GarlaTix.Client", ["--config", Setup.ClientConfig(p, await Setup.Card(p)), "--no-tun"]);
         await client.WaitForAsync("隧道已建立", 30);
         Assert.Contains("加密握手完成（ECDH-P256）", client.Output);
@@ -151,9 +151,8 @@ public class TunnelTests
     public async Task EcdhHello_NeverAnswered_FailsWithoutFallingBack_AndTheNodeRefusesTheOneStageHello()
     {
         await using var p = await Plane.StartAsync();
-        var nodePort = Plane.FreePort(SocketType.Dgram);
-        using var link = new UdpLink(nodePort, (_, d) => d[0] == Protocol.HelloEcdh ? 0 : 1);
-        using var node = await Setup.LocalNode(p, nodePort, link.Endpoint);
+        using var link = new UdpLink((_, d) => d[0] == Protocol.HelloEcdh ? 0 : 1);
+        using var node = await Setup.LocalNode(p, link);
         var card = await Setup.Card(p);
         using (var client = new Proc("GarlaTix.Client", ["--config", Setup.ClientConfig(p, card, "machine-L"), "--no-tun"]))
         {
@@ -165,7 +164,7 @@ public class TunnelTests
         var login = await (await p.Http().PostAsJsonAsync("/api/login", new LoginRequest(card, "machine-L", "1.0.0")))
             .Content.ReadFromJsonAsync<LoginResponse>();
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        await udp.SendAsync(Protocol.BuildHello(Crypto.RandomBytes(16), login!.Token), new IPEndPoint(IPAddress.Loopback, nodePort));
+        await udp.SendAsync(Protocol.BuildHello(Crypto.RandomBytes(16), login!.Token), new IPEndPoint(IPAddress.Loopback, link.NodePort));
         using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         Assert.Equal(Protocol.Error, (await udp.ReceiveAsync(wait.Token)).Buffer[0]);
     }
@@ -174,9 +173,8 @@ public class TunnelTests
     public async Task DataFrames_ArrivingTwice_AreTakenOnceAndTheRepeatsDropped()
     {
         await using var p = await Plane.StartAsync();
-        var nodePort = Plane.FreePort(SocketType.Dgram);
-        using var link = new UdpLink(nodePort, (_, d) => d[0] == Protocol.Data ? 2 : 1);
-        using var node = await Setup.LocalNode(p, nodePort, link.Endpoint);
+        using var link = new UdpLink((_, d) => d[0] == Protocol.Data ? 2 : 1);
+        using var node = await Setup.LocalNode(p, link);
         using var client = new Proc("GarlaTix.Client", ["--config", Setup.ClientConfig(p, await Setup.Card(p), noTun: false, tunName: "gtxtwice")]);
         await client.WaitForAsync("隧道已建立");
         using var ping = new Ping();
