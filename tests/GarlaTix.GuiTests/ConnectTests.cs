@@ -26,7 +26,7 @@ public class ConnectTests
             NodeId = "node-1", ControlPlane = $"http://{ns.HostIp}:{new Uri(w.Url).Port}", ListenPort = udp, TunName = "gtxnode", TunIp = "10.66.0.1",
             TunMask = "255.255.255.0", Mtu = 1380, NoTun = false, SetupNat = false, NodeKey = World.NodeKey, LanSubnet = "127.0.0.0/24",
         }));
-        using var node = new Proc(Path.Combine(Proc.Root, "006_GarlaTixNode", "bin", "Debug", "net10.0", "GarlaTix.Node"), new[] { "--config", cfg }, ns.Name);
+        using var node = new Proc(Path.Combine(Proc.Root, "src", "GarlaTix.Node", "bin", "Debug", "net10.0", "GarlaTix.Node"), new[] { "--config", cfg }, ns.Name);
         await node.WaitForAsync("心跳上报");
         using var game = Proc.Game("gtxgame2");
         try

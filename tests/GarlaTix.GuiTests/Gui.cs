@@ -172,7 +172,7 @@ public sealed class World : IDisposable
     public static readonly string NodeKey = SharedKey.Derive(Secret, "node-plane");
     private readonly Proc _plane;
     public string Url { get; }
-    public static string PlaneDir => Path.Combine(Proc.Root, "001_GarlaTixControlPlane", "bin", "Debug", "net10.0");
+    public static string PlaneDir => Path.Combine(Proc.Root, "src", "GarlaTix.ControlPlane", "bin", "Debug", "net10.0");
     public HttpClient Admin { get; }
 
     public World(Dictionary<string, string>? env = null)
