@@ -3,7 +3,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using GarlaTix.ControlPlane;
 using QRCoder;
 
 namespace GarlaTix.ControlPlane;
@@ -97,7 +96,7 @@ public static partial class ControlPlaneHost
             if (!IsAdmin(ctx)) return AdminUnauthorized(ctx);
             var version = store.PublishCidr(req.Cidrs ?? Array.Empty<string>());
             var cidr = store.GetCidr(version);
-            return Results.Json(new { ok = true, version, hash = cidr?.Item3, count = cidr?.Item2.Length ?? 0 });
+            return Results.Json(new { ok = true, version, hash = cidr?.Md5, count = cidr?.Cidrs.Length ?? 0 });
         }
 
         internal IResult UpsertUser(HttpContext ctx, AdminUserRequest req)
@@ -163,14 +162,14 @@ public static partial class ControlPlaneHost
             if (!IsAdmin(ctx)) return AdminUnauthorized(ctx);
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             return Results.Json(liveSessions
-                .Where(kv => now - kv.Value.Item5 <= 200)
+                .Where(kv => now - kv.Value.Seen <= 200)
                 .Select(kv => new
                 {
                     account = kv.Key,
-                    machine = kv.Value.Item2,
-                    ips = kv.Value.Item3,
-                    cidrs = kv.Value.Item4,
-                    idle = now - kv.Value.Item5
+                    machine = kv.Value.Machine,
+                    ips = kv.Value.Ips,
+                    cidrs = kv.Value.Cidrs,
+                    idle = now - kv.Value.Seen
                 })
                 .OrderBy(x => x.account)
                 .ToList());
@@ -316,7 +315,7 @@ public static partial class ControlPlaneHost
         internal IResult RelayStatus(HttpContext ctx)
         {
             if (!IsAdmin(ctx)) return AdminUnauthorized(ctx);
-            return Results.Json(relay.Snapshot.Select(n => new { nodeId = n.Item1, port = n.Item2, conns = n.Item3 }));
+            return Results.Json(relay.Snapshot.Select(n => new { nodeId = n.NodeId, port = n.Port, conns = n.Clients }));
         }
 
         /// <summary>
@@ -327,10 +326,10 @@ public static partial class ControlPlaneHost
             return Results.Json(products.Select(kv => new
             {
                 id = kv.Key,
-                name = kv.Value.Item1,
-                days = kv.Value.Item2,
-                cents = kv.Value.Item3,
-                price = (kv.Value.Item3 / 100d).ToString("0.00")
+                name = kv.Value.Name,
+                days = kv.Value.Days,
+                cents = kv.Value.Cents,
+                price = (kv.Value.Cents / 100d).ToString("0.00")
             }));
         }
 
@@ -348,15 +347,15 @@ public static partial class ControlPlaneHost
                 return Results.Json(new { ok = false, message = "账号不存在" }, statusCode: 404);
             // The order is created before calling WeChat. Both fallback paths below still return
             // this order number, so an admin can complete it by hand.
-            var order = store.CreateOrder(req.Product, prod.Item3, prod.Item2, "wechat", username);
+            var order = store.CreateOrder(req.Product, prod.Cents, prod.Days, "wechat", username);
             if (!wx.Enabled)
             {
                 return Results.Json(new
                 {
                     ok = true,
                     orderNo = order.OrderNo,
-                    amount = (prod.Item3 / 100d).ToString("0.00"),
-                    days = prod.Item2,
+                    amount = (prod.Cents / 100d).ToString("0.00"),
+                    days = prod.Days,
                     qr = "",
                     manual = true,
                     message = "支付通道未开通，请联系客服付款后由管理员确认发卡"
@@ -364,7 +363,7 @@ public static partial class ControlPlaneHost
             }
             // The last argument is passed through unchanged as 15. Prices are in cents, so 1990 is
             // shown as 19.90.
-            var (ok, codeUrl, error) = await wx.CreateNativeAsync(order.OrderNo, prod.Item1, prod.Item3, 15);
+            var (ok, codeUrl, error) = await wx.CreateNativeAsync(order.OrderNo, prod.Name, prod.Cents, 15);
             if (!ok)
             {
                 Console.WriteLine("[pay] 微信下单失败，转人工通道：" + error);
@@ -372,8 +371,8 @@ public static partial class ControlPlaneHost
                 {
                     ok = true,
                     orderNo = order.OrderNo,
-                    amount = (prod.Item3 / 100d).ToString("0.00"),
-                    days = prod.Item2,
+                    amount = (prod.Cents / 100d).ToString("0.00"),
+                    days = prod.Days,
                     qr = "",
                     manual = true,
                     message = "微信支付暂不可用，请把订单号发给客服人工完成"
@@ -386,8 +385,8 @@ public static partial class ControlPlaneHost
             {
                 ok = true,
                 orderNo = order.OrderNo,
-                amount = (prod.Item3 / 100d).ToString("0.00"),
-                days = prod.Item2,
+                amount = (prod.Cents / 100d).ToString("0.00"),
+                days = prod.Days,
                 username,
                 qr = "/api/pay/qr?no=" + order.OrderNo,
                 manual = false

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -12,9 +13,9 @@ public static partial class ControlPlaneHost
 {
     sealed partial class HostContext
     {
-        internal Microsoft.AspNetCore.Http.IResult SaveSettings(Microsoft.AspNetCore.Http.HttpContext ctx, GarlaTix.ControlPlane.ControlPlaneHost.SettingsRequest req)
+        internal IResult SaveSettings(HttpContext ctx, SettingsRequest req)
         {
-            if (!IsAdmin(ctx)) return GarlaTix.ControlPlane.ControlPlaneHost.NeedAdmin(ctx);
+            if (!IsAdmin(ctx)) return AdminUnauthorized(ctx);
             if (!string.IsNullOrWhiteSpace(req.PublicHost)) store.SetSetting("public_host", req.PublicHost.Trim());
             if (!string.IsNullOrWhiteSpace(req.ApiPort)) store.SetSetting("api_port", req.ApiPort.Trim());
             if (req.Announce is not null) store.SetSetting("announce", req.Announce);
@@ -30,15 +31,13 @@ public static partial class ControlPlaneHost
                 tunPrefix = store.GetSetting("tun_prefix", "10.66.0.") });
         }
 
-        internal Microsoft.AspNetCore.Http.IResult GetPublicSettings()
+        internal IResult GetPublicSettings()
         {
-            var ph = store.GetSetting("public_host", "host.example");
-            var ap = store.GetSetting("api_port", "5080");
-            return Results.Json(new { publicHost = ph, apiPort = ap,
+            return Results.Json(new { publicHost = store.GetSetting("public_host", "host.example"), apiPort = store.GetSetting("api_port", "5080"),
                 announce = store.GetSetting("announce", "") });
         }
 
-        internal Microsoft.AspNetCore.Http.IResult GetGameRules()
+        internal IResult GetGameRules()
         {
             var raw = store.GetSetting("games_json", "");
             if (string.IsNullOrWhiteSpace(raw))
@@ -47,18 +46,18 @@ public static partial class ControlPlaneHost
             catch { return Results.Json(new GameRulesResponse(0, Array.Empty<GameRule>())); }
         }
 
-        internal Microsoft.AspNetCore.Http.IResult SaveGameRules(Microsoft.AspNetCore.Http.HttpContext ctx, GarlaTix.Shared.GameRulesResponse req)
+        internal IResult SaveGameRules(HttpContext ctx, GameRulesResponse req)
         {
-            if (!IsAdmin(ctx)) return GarlaTix.ControlPlane.ControlPlaneHost.NeedAdmin(ctx);
+            if (!IsAdmin(ctx)) return AdminUnauthorized(ctx);
             var ver = req.Ver <= 0 ? (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds() : req.Ver;
             var fixedResp = new GameRulesResponse(ver, req.Games ?? Array.Empty<GameRule>());
             store.SetSetting("games_json", JsonSerializer.Serialize(fixedResp));
             return Results.Json(new { ok = true, ver, count = fixedResp.Games.Length });
         }
 
-          internal async System.Threading.Tasks.Task WatchCertificateExpiry()
+        internal async Task WatchCertificateExpiry()
         {
-            var warned = new System.Collections.Generic.HashSet<int>();
+            var warned = new HashSet<int>();
             while (true)
             {
                 try
@@ -66,43 +65,43 @@ public static partial class ControlPlaneHost
                     var certPath = Environment.GetEnvironmentVariable("GARLATIX_TLS_CERT");
                     var keyPath = Environment.GetEnvironmentVariable("GARLATIX_TLS_KEY");
                     if (!string.IsNullOrWhiteSpace(certPath) && !string.IsNullOrWhiteSpace(keyPath)
-                        && System.IO.File.Exists(certPath) && System.IO.File.Exists(keyPath))
+                        && File.Exists(certPath) && File.Exists(keyPath))
                     {
-                        using var cert = System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile(certPath, keyPath);
+                        using var cert = X509Certificate2.CreateFromPemFile(certPath, keyPath);
                         var days = (int)Math.Floor((cert.NotAfter.ToUniversalTime() - DateTime.UtcNow).TotalDays);
                         foreach (var threshold in new[] { 30, 14, 7, 3 })
                         {
                             if (days <= threshold && !warned.Contains(threshold))
                             {
                                 warned.Add(threshold);
-                                Console.WriteLine($"[证书] 仅剩 {days} 天到期（{cert.NotAfter:yyyy-MM-dd}），请尽快续期并替换 {System.IO.Path.GetFileName(certPath)} / {System.IO.Path.GetFileName(keyPath)}");
+                                Console.WriteLine($"[证书] 仅剩 {days} 天到期（{cert.NotAfter:yyyy-MM-dd}），请尽快续期并替换 {Path.GetFileName(certPath)} / {Path.GetFileName(keyPath)}");
                                 store.SetSetting($"cert_warn_{threshold}", DateTime.UtcNow.ToString("yyyy-MM-dd"));
                             }
                         }
                     }
                 }
                 catch (Exception ex) { Console.WriteLine("[证书] 检查失败：" + ex.Message); }
-                try { await System.Threading.Tasks.Task.Delay(TimeSpan.FromHours(24)); } catch { break; }
+                try { await Task.Delay(TimeSpan.FromHours(24)); } catch { break; }
             }
         }
 
         /// <summary>A paid order's days go to its account; an order with no account gets a new card.</summary>
         private void Deliver(string no)
         {
-            var o2 = store.GetOrder(no);
-            if (o2 is not null && !string.IsNullOrEmpty(o2.Username) && store.GetUser(o2.Username) is not null)
+            var order = store.GetOrder(no);
+            if (order is not null && !string.IsNullOrEmpty(order.Username) && store.GetUser(order.Username) is not null)
             {
-                store.DeliverDays(no, o2.Username, o2.Days);
-                var uOK = store.GetUser(o2.Username);
-                Console.WriteLine($"[pay] 订单 {no} 已到账：+{o2.Days} 天 → {o2.Username}，到期 {DateTimeOffset.FromUnixTimeSeconds(uOK!.Expire).ToLocalTime():yyyy-MM-dd}");
+                store.DeliverDays(no, order.Username, order.Days);
+                var user = store.GetUser(order.Username);
+                Console.WriteLine($"[pay] 订单 {no} 已到账：+{order.Days} 天 → {order.Username}，到期 {DateTimeOffset.FromUnixTimeSeconds(user!.Expire).ToLocalTime():yyyy-MM-dd}");
             }
             else
             {
-                store.DeliverCard(no, o2?.Days ?? 0);
+                store.DeliverCard(no, order?.Days ?? 0);
             }
         }
 
-        internal async Task<Microsoft.AspNetCore.Http.IResult> GetOrderStatus(string no)
+        internal async Task<IResult> GetOrderStatus(string no)
         {
             var o = store.GetOrder(no);
             if (o is null) return Results.Json(new { ok = false, msg = "订单不存在" }, statusCode: 404);

@@ -6,8 +6,6 @@ namespace GarlaTix.ControlPlane;
 
 public static partial class ControlPlaneHost
 {
-    internal static IResult NeedAdmin(HttpContext ctx) => Unauthorized(ctx);
-
     public sealed record PaymentOrderRequest(string Token, string Plan, string Channel);
 
     /// <summary>

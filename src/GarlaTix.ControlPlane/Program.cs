@@ -103,8 +103,7 @@ public static partial class ControlPlaneHost
         if (baseSecretForKeys == NetworkSettings.DefaultHmacSecret)
             Console.WriteLine("[警告] 管理面密钥派生自内建默认 HMAC，仅用于演示。请写入账户流程包注入的 secret.key，或设置 NETLINK_HMAC_SECRET 环境变量（建议 32+ 字符）。");
 
-        var baseSecret = baseSecretForKeys;
-        var secret = Encoding.UTF8.GetBytes(baseSecret);
+        var secret = Encoding.UTF8.GetBytes(baseSecretForKeys);
 
         var adminSessions = new ConcurrentDictionary<string, (string Username, long ExpireUnix)>(); // token -> 会话
         var loginFails = new ConcurrentDictionary<string, (int Count, long StartedUnix)>();  // 登录失败计数(按 IP)

@@ -89,10 +89,10 @@ public sealed class WxPay {
         if (!Enabled) return (false, "", Status);
         // 字段顺序：appid、mchid、description、out_trade_no、time_expire、notify_url、amount。
         var body = new { appid = _appId, mchid = _mchId, description, out_trade_no = orderNo, time_expire = DateTimeOffset.Now.AddMinutes(expireMinutes).ToString("yyyy-MM-ddTHH:mm:sszzz"), notify_url = _notifyUrl, amount = new { total = amountFen, currency = "CNY" } };
-        var (ok, body2, msg) = await CallAsync(HttpMethod.Post, "/v3/pay/transactions/native", System.Text.Json.JsonSerializer.Serialize(body));
+        var (ok, response, msg) = await CallAsync(HttpMethod.Post, "/v3/pay/transactions/native", JsonSerializer.Serialize(body));
         if (!ok) return (false, "", msg);
         // A 2xx response without code_url is treated as a failure.
-        try { using var d = JsonDocument.Parse(body2); string code = d.RootElement.TryGetProperty("code_url", out var v) ? (v.GetString() ?? "") : ""; return code.Length > 0 ? (true, code, "") : (false, "", "响应缺少 code_url"); }
+        try { using var d = JsonDocument.Parse(response); string code = d.RootElement.TryGetProperty("code_url", out var v) ? (v.GetString() ?? "") : ""; return code.Length > 0 ? (true, code, "") : (false, "", "响应缺少 code_url"); }
         catch (Exception e) { return (false, "", "解析失败：" + e.Message); }
     }
 
