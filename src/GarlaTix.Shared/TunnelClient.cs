@@ -50,7 +50,7 @@ public sealed class TunnelClient
     private byte[] _keyC2S = Array.Empty<byte>();                   // 上行密钥（本机→节点）
     private byte[] _keyS2C = Array.Empty<byte>();                   // 下行密钥（节点→本机）
     private string _tunIp = "";
-    private int _mtu = 1380;
+    private int _mtu = Protocol.DefaultMtu;
     private readonly List<string> _routes = new();                  // 注入路由表（下线时清理）
 
     public TunnelClient(ClientConfig cfg)
@@ -75,11 +75,11 @@ public sealed class TunnelClient
         // 拉取服务端下发的游戏识别规则（规则可在线更新），合并进内置规则后再构建监测器
         try
         {
-            var rul = await _http.GetFromJsonAsync<GameRulesResponse>("/api/games");
-            if (rul?.Games is { Length: > 0 })
+            var rules = await _http.GetFromJsonAsync<GameRulesResponse>("/api/games");
+            if (rules?.Games is { Length: > 0 })
             {
-                GameWatcher.MergeRemoteRules(rul.Games);
-                Emit($"游戏识别规则 v{rul.Ver}：{rul.Games.Length} 款");
+                GameWatcher.MergeRemoteRules(rules.Games);
+                Emit($"游戏识别规则 v{rules.Ver}：{rules.Games.Length} 款");
             }
         }
         catch { /* 拉取失败不影响主流程，沿用内置规则 */ }
@@ -340,8 +340,8 @@ public sealed class TunnelClient
             var iv = Crypto.RandomBytes(12);
             var aad = BuildAad(_sessionId, seq);
             var plain = buf.AsSpan(0, n).ToArray();
-            var (ct2, tag) = Crypto.AesGcmEncrypt(_keyC2S, iv, plain, aad);
-            var pkt = Protocol.BuildData(_sessionId, seq, iv, ct2, tag);
+            var (cipher, tag) = Crypto.AesGcmEncrypt(_keyC2S, iv, plain, aad);
+            var pkt = Protocol.BuildData(_sessionId, seq, iv, cipher, tag);
             try
             {
                 await _udp!.SendAsync(pkt, pkt.Length, _node!);
