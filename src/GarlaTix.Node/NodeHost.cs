@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Net.Http.Json;
+using GarlaTix.Shared;
 
 namespace GarlaTix.Node;
 
@@ -38,19 +39,19 @@ public static class NodeHost
             ? JsonSerializer.Deserialize<NodeConfig>(File.ReadAllText(cfgPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             : new NodeConfig(
                 "node-1", "http://127.0.0.1:5080", 51820, "闪连节点服务端",
-                "10.66.0.1", "255.255.255.0", 1380, false, false);
+                "10.66.0.1", "255.255.255.0", Protocol.DefaultMtu, false, false);
         if (noTun) cfg = cfg with { NoTun = true };
         if (relayUrl is not null) cfg = cfg with { RelayUrl = relayUrl, RelayKey = relayKey ?? "" };
 
         if (mode == "setup-nat")
         {
-            var prefix2 = "10.66.0.0/24";
+            var prefix = "10.66.0.0/24";
             if (!string.IsNullOrWhiteSpace(cfg.TunIp))
             {
-                var parts2 = cfg.TunIp.Split('.');
-                if (parts2.Length == 4) prefix2 = NodeServer.CidrOfPublic(cfg.TunIp, cfg.TunMask);
+                var parts = cfg.TunIp.Split('.');
+                if (parts.Length == 4) prefix = NodeServer.CidrOfPublic(cfg.TunIp, cfg.TunMask);
             }
-            var (code, log) = NatSetup.ApplyVerbose(prefix2, cfg.TunName);
+            var (code, log) = NatSetup.ApplyVerbose(prefix, cfg.TunName);
             Console.WriteLine(log);
             return code;
         }
@@ -93,9 +94,8 @@ public static class NodeHost
             if (!url.Contains("/relay/node")) url = url.TrimEnd('/') + "/relay/node";
 
             relay = new RelayClient(url, cfg.NodeId, NodeAuth.Key(cfg) ?? "", Console.WriteLine);
-            var captured = relay;
             // 中继分配的公网端口回调到控制面
-            captured.PortAssigned += async (port) =>
+            relay.PortAssigned += async (port) =>
             {
                 try
                 {

@@ -102,16 +102,16 @@ public sealed class NodeServer : IDisposable {
             return;
         switch (data[0]) {
             // 0x11：ECDH 加密握手
-            case 0x11:
+            case Protocol.HelloEcdh:
                 await HandleHelloEcdhAsync(data, from);
                 break;
-            case 0x01: // 旧版握手：密钥只由明文 nonce 与令牌派生，旁观者即可解密，不再受理
+            case Protocol.Hello: // 旧版握手：密钥只由明文 nonce 与令牌派生，旁观者即可解密，不再受理
                 await SendToAsync(from, Protocol.BuildError("请升级客户端（需加密握手）"));
                 break;
-            case 0x03: // 数据
+            case Protocol.Data: // 数据
                 HandleData(data, from);
                 break;
-            case 0x04: // 保活
+            case Protocol.KeepAlive: // 保活
                 if (data.Length >= 9 && _byId.TryGetValue(Convert.ToHexString(data, 1, 8), out var s))
                     s.LastSeen = Environment.TickCount64;
                 break;
@@ -159,16 +159,16 @@ public sealed class NodeServer : IDisposable {
             var keyC2S = Crypto.Hkdf(auth, sessionId, "flashlink-c2s", 32);
             var keyS2C = Crypto.Hkdf(auth, sessionId, "flashlink-s2c", 32);
 
-            var s0 = new Session {
+            var session = new Session {
                 Id = sessionId, IdHex = Convert.ToHexString(sessionId), Client = from,
                 TunIp = tunIp, KeyC2S = keyC2S, KeyS2C = keyS2C, Card = body.Card
             };
-            var newKey = s0.IdHex;
+            var newKey = session.IdHex;
             if (_byTunIp.TryGetValue(tunIp, out var oldKey) && _byId.TryRemove(oldKey, out var prev)) {
                 Emit($"隧道地址 {IpUtil.ToIpString(tunIp)} 重复登录，踢下线旧会话 card={prev.Card}");
                 try { await SendToAsync(prev.Client, Protocol.BuildError("该账号在其他设备登录")); } catch { }
             }
-            _byId[newKey] = s0;
+            _byId[newKey] = session;
             _byTunIp[tunIp] = newKey;
             await SendToAsync(from, Protocol.BuildHelloOkEcdh(sessionId, nonceS, pubS, tunIp, (ushort)_cfg.Mtu));
             Emit($"会话建立(ECDH) card={body.Card} ip={IpUtil.ToIpString(tunIp)} from={from}");
@@ -328,8 +328,8 @@ public sealed class NodeServer : IDisposable {
             uint seq = ++s.SeqSend;
             var nonce = Crypto.RandomBytes(12);
             var aad = BuildAad(s.Id, seq);
-            var (ct2, tag) = Crypto.AesGcmEncrypt(s.KeyS2C, nonce, pkt.AsSpan(0, n).ToArray(), aad);
-            var frame = Protocol.BuildData(s.Id, seq, nonce, ct2, tag);
+            var (cipher, tag) = Crypto.AesGcmEncrypt(s.KeyS2C, nonce, pkt.AsSpan(0, n).ToArray(), aad);
+            var frame = Protocol.BuildData(s.Id, seq, nonce, cipher, tag);
             _ = SendToAsync(s.Client, frame);
             Interlocked.Increment(ref _txPackets);
             s.BytesOut += frame.Length;
@@ -478,7 +478,7 @@ public sealed class NodeServer : IDisposable {
     private async Task<int> ScanLanAsync(CancellationToken ct) {
         var (baseIp, prefix) = LanPrefix(_cfg.LanSubnet);
         if (baseIp == null) return 0;
-        int hosts = prefix >= 24 ? 254 : 254; // 取 /24 网段的全部主机位 1~254
+        int hosts = 254; // 取 /24 网段的全部主机位 1~254
         int alive = 0;
         var gate = new SemaphoreSlim(96);
         var tasks = new List<Task>();
@@ -499,7 +499,7 @@ public sealed class NodeServer : IDisposable {
     }
 
     // 返回扫描起始段（X.Y.Z，按 /24 处理）与前缀长度；取不到时返回 (null, 0)。
-    private static (string basePrefix, int hostBits) LanPrefix(string? configured) {
+    private static (string baseIp, int prefix) LanPrefix(string? configured) {
         if (!string.IsNullOrWhiteSpace(configured)) {
             var s = configured.Trim();
             int slash = s.IndexOf('/');
