@@ -2,6 +2,7 @@ namespace GarlaTix.ClientGui;
 
 using System.Reflection;
 using System.Text;
+using System.Text.Json;
 using System.Net.Http.Json;
 using GarlaTix.Shared;
 using GarlaTix.Client;
@@ -47,7 +48,7 @@ public sealed partial class MainForm : Form
         
         try
         {
-            System.IO.File.WriteAllText(script, ps, new System.Text.UTF8Encoding(true));
+            File.WriteAllText(script, ps, new UTF8Encoding(true));
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powershell.exe", $"-NoProfile -WindowStyle Hidden -ExecutionPolicy Bypass -File \"{script}\" {Environment.ProcessId} \"{newExe}\" \"{targetExe}\"") { CreateNoWindow = true, UseShellExecute = false });
             _reallyExit = true;
             if (_tray != null) { _tray.Visible = false; _tray.Dispose(); _tray = null; }
@@ -63,7 +64,7 @@ public sealed partial class MainForm : Form
     {
         Trace("enter pay dialog, session=" + (_session == null ? "null" : "ok"));
         if (_session == null) { SetMsg(Lang.T("msg.needLogin"), Err); return; }
-        var plans = new[] { ("trial", "体验卡 1 天", 1, "￥9.9"), ("month", "月卡 30 天", 30, "￥99"), ("quarter", "季卡 90 天", 90, "￥199") };
+        (string Plan, string Name, int Days, string Price)[] plans = { ("trial", "体验卡 1 天", 1, "￥9.9"), ("month", "月卡 30 天", 30, "￥99"), ("quarter", "季卡 90 天", 90, "￥199") };
         var panel = new DimPanel { Left = 0, Top = 38, Width = ClientSize.Width, Height = ClientSize.Height - 38 };
         var card = new Panel { Width = 336, Height = 486, BackColor = Surface };
         card.Paint += (_, e) => { using var pen = new Pen(Line); e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1); };
@@ -90,14 +91,14 @@ public sealed partial class MainForm : Form
         for (int i = 0; i < plans.Length; i++)
         {
             int idx = i;
-            var b = new FlatButton(plans[i].Item4) { Left = i * 102, Top = 0, Width = 100, Height = 40, IsPrimary = i == 1 };
-            b.Click += (_, _) => OnPlanSelected(plans[idx].Item1, plans[idx].Item2, plans[idx].Item4);
+            var b = new FlatButton(plans[i].Price) { Left = i * 102, Top = 0, Width = 100, Height = 40, IsPrimary = i == 1 };
+            b.Click += (_, _) => OnPlanSelected(plans[idx].Plan, plans[idx].Name, plans[idx].Price);
             planButtons.Add(b);
             planRow.Controls.Add(b);
         }
         void OnPlanSelected(string plan, string name, string price)
         {
-            for (int i = 0; i < planButtons.Count; i++) planButtons[i].IsPrimary = plans[i].Item1 == plan;
+            for (int i = 0; i < planButtons.Count; i++) planButtons[i].IsPrimary = plans[i].Plan == plan;
             planButtons.ForEach(b => b.Invalidate());
             _ = Generate(plan, name);
         }
@@ -121,9 +122,9 @@ public sealed partial class MainForm : Form
                     return;
                 }
                 Log("step2 parse json begin");
-                using var doc = System.Text.Json.JsonDocument.Parse(body);
+                using var doc = JsonDocument.Parse(body);
                 var root = doc.RootElement;
-                Log("step2 done " + string.Join(", ", root.EnumerateObject().Select(p => p.Name.ToString() + "=" + (p.Value.ValueKind == System.Text.Json.JsonValueKind.String ? p.Value.GetString() : p.Value.ToString()))));
+                Log("step2 done " + string.Join(", ", root.EnumerateObject().Select(p => p.Name.ToString() + "=" + (p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() : p.Value.ToString()))));
                 Log("step3 read fields begin");
                 orderNo = root.GetProperty("order_no").GetString();
                 string? codeUrl = root.GetProperty("code_url").GetString();
@@ -165,7 +166,7 @@ public sealed partial class MainForm : Form
                 LogApi("payment_status", PayBase() + "/api/payment/status/" + orderNo, resp);
                 if (!resp.IsSuccessStatusCode) { Log("payment_status failed"); return; }
                 var body = await resp.Content.ReadAsStringAsync();
-                using var doc = System.Text.Json.JsonDocument.Parse(body);
+                using var doc = JsonDocument.Parse(body);
                 var root = doc.RootElement;
                 string status = root.GetProperty("status").GetString() ?? "";
                 Log("payment_status status=" + status + " expire=" + (root.TryGetProperty("expire", out var e) ? e.ToString() : ""));
@@ -204,7 +205,7 @@ public sealed partial class MainForm : Form
                     string err = ExtractError(body);
                     statusLbl.Text = "兑换失败：" + err; statusLbl.ForeColor = Err; return;
                 }
-                using var doc = System.Text.Json.JsonDocument.Parse(body);
+                using var doc = JsonDocument.Parse(body);
                 var root = doc.RootElement;
                 string days = root.GetProperty("days").GetString() ?? "0";
                 string expire = root.GetProperty("expire").ToString();
@@ -212,7 +213,7 @@ public sealed partial class MainForm : Form
                 Log("redeem ok days=" + days + " expire=" + expire);
                 statusLbl.Text = "兑换成功 +" + days + " 天，当前到期："
                     + DateTimeOffset.FromUnixTimeSeconds(_session.Expire).ToLocalTime().ToString("yyyy-MM-dd");
-                statusLbl.ForeColor = System.Drawing.Color.DarkGreen;
+                statusLbl.ForeColor = Color.DarkGreen;
                 cardBox.Text = "";
                 RefreshStatus();
                 await Task.Delay(1200);
@@ -224,10 +225,10 @@ public sealed partial class MainForm : Form
                 statusLbl.Text = "兑换失败：" + ex.Message; statusLbl.ForeColor = Err;
             }
         }
-        int _redeemBusy = 0;
+        int redeemBusy = 0;
         async void RedeemClick(object? s, EventArgs e)
         {
-            if (Interlocked.Exchange(ref _redeemBusy, 1) == 1) { Log("redeemCard 忽略重复点击"); return; }
+            if (Interlocked.Exchange(ref redeemBusy, 1) == 1) { Log("redeemCard 忽略重复点击"); return; }
             if (cardBtn.Text == "处理中") { Log("redeemCard 忽略重复点击（文案锁）"); return; }
             cardBtn.Text = "处理中";
             cardBtn.Enabled = false;
@@ -235,7 +236,7 @@ public sealed partial class MainForm : Form
             try { await RedeemCard(); } catch (Exception ex) { Log("redeem void exception: " + ex.ToString()); }
             cardBtn.Text = "兑 换";
             cardBtn.Enabled = true;
-            Interlocked.Exchange(ref _redeemBusy, 0);
+            Interlocked.Exchange(ref redeemBusy, 0);
         }
         cardBtn.Click += RedeemClick;
 
@@ -370,7 +371,7 @@ public sealed partial class MainForm : Form
                 _pass.SelectAll();
                 return;
             }
-            _session = System.Text.Json.JsonSerializer.Deserialize<LoginResponse>(body, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            _session = JsonSerializer.Deserialize<LoginResponse>(body, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             if (_session == null)
             {
                 SetMsg(Lang.T("msg.badLogin"), Err);
@@ -567,7 +568,7 @@ public sealed partial class MainForm : Form
                 return;
             }
             // 解析延长后的到期时间
-            using var doc = System.Text.Json.JsonDocument.Parse(body);
+            using var doc = JsonDocument.Parse(body);
             long exp = doc.RootElement.GetProperty("expire").GetInt64();
             _session.Expire = exp; _session.AccountExpire = exp;
             string date = DateTimeOffset.FromUnixTimeSeconds(exp).ToLocalTime().ToString("yyyy-MM-dd");

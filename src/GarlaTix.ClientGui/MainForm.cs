@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 using GarlaTix.Shared;
+using GarlaTix.Ui;
 
 namespace GarlaTix.ClientGui;
 
@@ -10,15 +12,15 @@ public sealed partial class MainForm : Form
     private TextBox? _serverBox;
     private int _routes;
     private DimPanel? _accountPanel;
-        private bool _remember;
-        private bool _kicked;
+    private bool _remember;
+    private bool _kicked;
     private const int WM_NCLBUTTONDOWN = 0xA1, HTCAPTION = 0x2;
     private CaptionButton? _minBtn;
     private CaptionButton? _closeBtn;
     private Control? _langBtn;
     private LoginResponse? _session;
-        private TunnelClient? _client;
-        private CancellationTokenSource? _cts;
+    private TunnelClient? _client;
+    private CancellationTokenSource? _cts;
     private bool _updating;
     private Label? _updateHint;
     private FlatButton? _checkBtn;
@@ -87,7 +89,7 @@ public sealed partial class MainForm : Form
         ClientSize = new Size(372, 540);
         BackColor = Bg;
         DoubleBuffered = true;
-        Font = GarlaTix.Ui.Fonts.Ui(9f);
+        Font = Fonts.Ui(9f);
 
         // 自定义标题栏（无边框窗口，自绘关闭按钮）
         BuildTitleBar();
@@ -111,16 +113,16 @@ public sealed partial class MainForm : Form
             {
                 var hb = new { Token = _session.Token, Nonce = 0 };
                 var resp = await _http.PostAsJsonAsync(ServerBase() + "/api/heartbeat", hb);
-                if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized ||
-                    resp.StatusCode == System.Net.HttpStatusCode.Forbidden)
+                if (resp.StatusCode == HttpStatusCode.Unauthorized ||
+                    resp.StatusCode == HttpStatusCode.Forbidden)
                 {
                     var body = await resp.Content.ReadAsStringAsync();
                     string msg = "账号状态已失效，请重新登录";
                     try
                     {
-                        using var doc = System.Text.Json.JsonDocument.Parse(body);
-                        if (doc.RootElement.TryGetProperty("reason", out var r) && r.ValueKind == System.Text.Json.JsonValueKind.String) { msg = r.GetString() ?? msg; }
-                        else if (doc.RootElement.TryGetProperty("error", out var e) && e.ValueKind == System.Text.Json.JsonValueKind.String) { msg = e.GetString() ?? msg; }
+                        using var doc = JsonDocument.Parse(body);
+                        if (doc.RootElement.TryGetProperty("reason", out var r) && r.ValueKind == JsonValueKind.String) { msg = r.GetString() ?? msg; }
+                        else if (doc.RootElement.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String) { msg = e.GetString() ?? msg; }
                     }
                     catch { }
                     KickOffline(msg);
@@ -278,17 +280,17 @@ public sealed partial class MainForm : Form
     {
         _titleBar = new Panel { Left = 0, Top = 0, Width = ClientSize.Width, Height = 38, BackColor = Bg };
         _titleBar.MouseDown += DragWindow;
-    var title = new Label { Text = "闪连加速器 · FlashLink", Left = 16, Top = 9, AutoSize = true, ForeColor = TextMain, Font = GarlaTix.Ui.Fonts.Ui(10.5f, FontStyle.Bold) };
-    title.MouseDown += DragWindow;
-    _minBtn = new CaptionButton(CaptionKind.Minimize) { Left = ClientSize.Width - 72, Top = 6, Width = 30, Height = 26 };
-    _minBtn.Click += (_, _) => HideToTray();
-    _closeBtn = new CaptionButton(CaptionKind.Close) { Left = ClientSize.Width - 38, Top = 6, Width = 30, Height = 26 };
-    _closeBtn.Click += (_, _) => ShowClosePrompt();
+        var title = new Label { Text = "闪连加速器 · FlashLink", Left = 16, Top = 9, AutoSize = true, ForeColor = TextMain, Font = Fonts.Ui(10.5f, FontStyle.Bold) };
+        title.MouseDown += DragWindow;
+        _minBtn = new CaptionButton(CaptionKind.Minimize) { Left = ClientSize.Width - 72, Top = 6, Width = 30, Height = 26 };
+        _minBtn.Click += (_, _) => HideToTray();
+        _closeBtn = new CaptionButton(CaptionKind.Close) { Left = ClientSize.Width - 38, Top = 6, Width = 30, Height = 26 };
+        _closeBtn.Click += (_, _) => ShowClosePrompt();
         var langBtn = new GlobeButton { Left = ClientSize.Width - 106, Top = 6, Width = 30, Height = 26 };
         langBtn.Click += (_, _) => ShowLanguageMenu(langBtn);
         _langBtn = langBtn;
         _titleBar.Controls.AddRange(new Control[] { title, langBtn, _minBtn, _closeBtn });
-    Controls.Add(_titleBar);
+        Controls.Add(_titleBar);
     }
 
     private void DragWindow(object? sender, MouseEventArgs e)
@@ -300,37 +302,37 @@ public sealed partial class MainForm : Form
     {
         _loginPage = new Panel { Left = 0, Top = 38, Width = ClientSize.Width, Height = ClientSize.Height - 38, BackColor = Bg };
 
-        var title = new Label { Text = Lang.T("app.name"), Tag = "app.name", Left = 28, Top = 40, AutoSize = true, ForeColor = TextMain, Font = GarlaTix.Ui.Fonts.Ui(17f, FontStyle.Bold) };
-        var slogan = new Label { Text = Lang.T("app.slogan"), Tag = "app.slogan", Left = 30, Top = 80, AutoSize = true, ForeColor = TextSub, Font = GarlaTix.Ui.Fonts.Ui(8.5f, FontStyle.Regular) };
+        var title = new Label { Text = Lang.T("app.name"), Tag = "app.name", Left = 28, Top = 40, AutoSize = true, ForeColor = TextMain, Font = Fonts.Ui(17f, FontStyle.Bold) };
+        var slogan = new Label { Text = Lang.T("app.slogan"), Tag = "app.slogan", Left = 30, Top = 80, AutoSize = true, ForeColor = TextSub, Font = Fonts.Ui(8.5f, FontStyle.Regular) };
         var rule = new Panel { Left = 28, Top = 106, Width = 316, Height = 1, BackColor = Line };
-            var lAccount = new Label { Text = Lang.T("login.account"), Tag = "login.account", Left = 28, Top = 126, AutoSize = true, ForeColor = TextSub, Font = GarlaTix.Ui.Fonts.Ui(8.5f, FontStyle.Regular) };
-            var lPass = new Label { Text = Lang.T("login.password"), Tag = "login.password", Left = 28, Top = 206, AutoSize = true, ForeColor = TextSub, Font = GarlaTix.Ui.Fonts.Ui(8.5f, FontStyle.Regular) };
+        var lAccount = new Label { Text = Lang.T("login.account"), Tag = "login.account", Left = 28, Top = 126, AutoSize = true, ForeColor = TextSub, Font = Fonts.Ui(8.5f, FontStyle.Regular) };
+        var lPass = new Label { Text = Lang.T("login.password"), Tag = "login.password", Left = 28, Top = 206, AutoSize = true, ForeColor = TextSub, Font = Fonts.Ui(8.5f, FontStyle.Regular) };
         var uBox = MakeField(_user, 146, "", 316, 28);
         var pBox = MakeField(_pass, 226, "", 316, 28, secret: true);
         _pass.UseSystemPasswordChar = true;
-            _loginBtn.Text = Lang.T("login.button"); _action.Invalidate(); RefreshAccountPanelTexts(); BuildRegisterOverlay();
+        _loginBtn.Text = Lang.T("login.button"); _action.Invalidate(); RefreshAccountPanelTexts(); BuildRegisterOverlay();
         UpdateGameDisplay(_games, _routes);
         // 刷新账户面板文案
         if (_session is not null)
             _accountExpire.Text = Lang.T("account.expireAt", DateTimeOffset.FromUnixTimeSeconds(_session.AccountExpire ?? _session.Expire).ToLocalTime().ToString("yyyy-MM-dd"));
         _loginBtn.SetBounds(28, 296, 316, 44);
-            _loginBtn.Click += async (_, _) => await LoginAsync();
-            _registerPrefix.Text = Lang.T("login.registerHint"); _registerPrefix.Tag = "login.registerHint";
-            _registerPrefix.AutoSize = true; _registerPrefix.ForeColor = TextMain; _registerPrefix.Font = GarlaTix.Ui.Fonts.Ui(9f, FontStyle.Regular); _registerPrefix.Cursor = Cursors.Hand;
-            _registerPrefix.Click += (_, _) => OpenRegisterAsync();
-            _registerAction.Text = Lang.T("login.register"); _registerAction.Tag = "login.register";
-            _registerAction.AutoSize = true; _registerAction.ForeColor = Accent; _registerAction.Font = GarlaTix.Ui.Fonts.Ui(9f, FontStyle.Regular); _registerAction.Cursor = Cursors.Hand;
-            _registerAction.Click += (_, _) => OpenRegisterAsync();
-            _registerAction.MouseEnter += (_, _) => _registerAction.ForeColor = ColorTranslator.FromHtml("#E2C583");
-            _registerAction.MouseLeave += (_, _) => _registerAction.ForeColor = Accent;
-            int tw = _registerPrefix.PreferredSize.Width, aw = _registerAction.PreferredSize.Width;
-            int bx = (ClientSize.Width - (tw + aw)) / 2;
-            _registerPrefix.Location = new Point(bx, 376);
-            _registerAction.Location = new Point(bx + tw, 376);
+        _loginBtn.Click += async (_, _) => await LoginAsync();
+        _registerPrefix.Text = Lang.T("login.registerHint"); _registerPrefix.Tag = "login.registerHint";
+        _registerPrefix.AutoSize = true; _registerPrefix.ForeColor = TextMain; _registerPrefix.Font = Fonts.Ui(9f, FontStyle.Regular); _registerPrefix.Cursor = Cursors.Hand;
+        _registerPrefix.Click += (_, _) => OpenRegisterAsync();
+        _registerAction.Text = Lang.T("login.register"); _registerAction.Tag = "login.register";
+        _registerAction.AutoSize = true; _registerAction.ForeColor = Accent; _registerAction.Font = Fonts.Ui(9f, FontStyle.Regular); _registerAction.Cursor = Cursors.Hand;
+        _registerAction.Click += (_, _) => OpenRegisterAsync();
+        _registerAction.MouseEnter += (_, _) => _registerAction.ForeColor = AccentHover;
+        _registerAction.MouseLeave += (_, _) => _registerAction.ForeColor = Accent;
+        int tw = _registerPrefix.PreferredSize.Width, aw = _registerAction.PreferredSize.Width;
+        int bx = (ClientSize.Width - (tw + aw)) / 2;
+        _registerPrefix.Location = new Point(bx, 376);
+        _registerAction.Location = new Point(bx + tw, 376);
         _loginMsg.SetBounds(28, 344, 316, 22);
-        _loginMsg.ForeColor = TextSub; _loginMsg.Font = GarlaTix.Ui.Fonts.Ui(8.5f, FontStyle.Regular);
-            var ver = new Label { Text = "v" + ClientVersion, Dock = DockStyle.Bottom, Height = 26, TextAlign = ContentAlignment.BottomCenter, ForeColor = TextDim, Font = GarlaTix.Ui.Fonts.Ui(8f, FontStyle.Regular) };
-            _loginPage.Controls.AddRange(new Control[] { title, slogan, rule, lAccount, uBox, lPass, pBox, _loginBtn, _registerPrefix, _registerAction, _loginMsg, ver });
+        _loginMsg.ForeColor = TextSub; _loginMsg.Font = Fonts.Ui(8.5f, FontStyle.Regular);
+        var ver = new Label { Text = "v" + ClientVersion, Dock = DockStyle.Bottom, Height = 26, TextAlign = ContentAlignment.BottomCenter, ForeColor = TextDim, Font = Fonts.Ui(8f, FontStyle.Regular) };
+        _loginPage.Controls.AddRange(new Control[] { title, slogan, rule, lAccount, uBox, lPass, pBox, _loginBtn, _registerPrefix, _registerAction, _loginMsg, ver });
         Controls.Add(_loginPage);
     }
 
