@@ -70,7 +70,7 @@ public static class NatSetup
             logs.Add(" 转发已开启");
 
         // 4) 移除旧 + 创建
-        RunCapture("powershell", "-NoProfile -ExecutionPolicy Bypass -Command \"if (Get-NetNat -Name 'GarlaTixNat' -ErrorAction SilentlyContinue) { Remove-NetNat -Name 'GarlaTixNat' -Confirm:$false }\"");
+        RunCapture("powershell", $"-NoProfile -ExecutionPolicy Bypass -Command \"if (Get-NetNat -Name '{NatName}' -ErrorAction SilentlyContinue) {{ Remove-NetNat -Name '{NatName}' -Confirm:$false }}\"");
         string err = "";
         // The first attempt may fail because the WinNat service is stopped; one retry follows
         // after starting it.
@@ -111,7 +111,7 @@ public static class NatSetup
         // Errors from ICS removal are ignored, so the return value reflects only the WinNAT
         // removal.
         try { IcsSetup.Remove(); } catch { }
-        var rc = Run("powershell", "-NoProfile -ExecutionPolicy Bypass -Command \"if (Get-NetNat -Name 'GarlaTixNat' -ErrorAction SilentlyContinue) { Remove-NetNat -Name 'GarlaTixNat' -Confirm:$false }\"");
+        var rc = Run("powershell", $"-NoProfile -ExecutionPolicy Bypass -Command \"if (Get-NetNat -Name '{NatName}' -ErrorAction SilentlyContinue) {{ Remove-NetNat -Name '{NatName}' -Confirm:$false }}\"");
         Console.WriteLine(rc == 0 ? "[NAT] 已移除（如果存在）" : "[NAT] 移除失败");
         return rc;
     }

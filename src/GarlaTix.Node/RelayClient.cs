@@ -62,9 +62,9 @@ public sealed class RelayClient : IRelayLink, IAsyncDisposable
                         url = secure;
                         if (_usingPlain) { _usingPlain = false; _log("穿透通道已升级为 wss"); }
                     }
-                    catch (Exception rx) when (!ct.IsCancellationRequested)
+                    catch (Exception ex) when (!ct.IsCancellationRequested)
                     {
-                        _log($"wss 连接失败（{rx.Message}），改试 ws");
+                        _log($"wss 连接失败（{ex.Message}），改试 ws");
                         try { _ws?.Dispose(); } catch { }
                         _usingPlain = true; // 记下走了明文，升级回 wss 时再提示
                         _ws = new ClientWebSocket();
