@@ -1,6 +1,6 @@
 namespace GarlaTix.Shared;
 
-/// <summary>⭐ 打洞不通时的传输备份：客户端→服务器→对端 的中转通道。</summary>
+/// <summary>打洞不通时的传输备份：客户端→服务器→对端 的中转通道。</summary>
 public interface IRelayLink
 {
     /// <summary>

@@ -1,8 +1,9 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace GarlaTix.Shared;
 
-// ⭐ 自研 3 层：Wintun（WireGuard 的虚拟网卡驱动）最小包装。
+// 自研 3 层：Wintun（WireGuard 的虚拟网卡驱动）最小包装。
 //   .NET 不带虚拟网卡 API，必须 P/Invoke wintun.dll。
 //   read 等在 Wintun 自己的内核事件上，不是轮询。
 //   wintun.dll 随 exe 打包，不依赖系统安装。
@@ -111,7 +112,7 @@ public sealed class TunDevice : IDisposable
             if (_readEvent != null)
                 _readEvent.WaitOne(200);                 // 被唤醒立刻重试
             else
-                System.Threading.Thread.Sleep(1);
+                Thread.Sleep(1);
         }
         return 0; // ← 超时（没到包），可以重试
     }
@@ -129,7 +130,7 @@ public sealed class TunDevice : IDisposable
     }
 
     /// <summary>给虚拟网卡设静态 IP（需要管理员）。</summary>
-    public void SetAddress(string ipv4, string mask = "255.255.255.0", int mtu = 1380)
+    public void SetAddress(string ipv4, string mask = "255.255.255.0", int mtu = Protocol.DefaultMtu)
     {
         // Arguments are passed through ArgumentList, so an adapter name with spaces stays one
         // argument without extra quoting.
@@ -145,13 +146,13 @@ public sealed class TunDevice : IDisposable
 
     static void Run(string file, params string[] args)
     {
-        var psi = new System.Diagnostics.ProcessStartInfo(file)
+        var psi = new ProcessStartInfo(file)
         {
             CreateNoWindow = true, UseShellExecute = false,
             RedirectStandardOutput = true, RedirectStandardError = true
         };
         foreach (var arg in args) psi.ArgumentList.Add(arg ?? "");
-        using var p = System.Diagnostics.Process.Start(psi);
+        using var p = Process.Start(psi);
         // A failed netsh command throws with its error output, so no caller takes the address, MTU
         // or DNS as set; a process still running after 10 seconds is left running.
         p?.WaitForExit(10_000);

@@ -21,7 +21,7 @@ public static class WintunNative
             if (_ready) return;
             var assembly = typeof(WintunNative).Assembly;
 
-            // ⭐ 落到全机固定路径（%ProgramData%），不用进程级临时目录。
+            // 落到全机固定路径（%ProgramData%），不用进程级临时目录。
             var drop = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "FlashLink", "wintun-" + Version);
