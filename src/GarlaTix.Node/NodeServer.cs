@@ -476,7 +476,7 @@ public sealed class NodeServer : IDisposable {
     }
 
     private async Task<int> ScanLanAsync(CancellationToken ct) {
-        var (baseIp, prefix) = LanPrefix(_cfg.LanSubnet);
+        var (baseIp, _) = LanPrefix(_cfg.LanSubnet);
         if (baseIp == null) return 0;
         int hosts = 254; // 取 /24 网段的全部主机位 1~254
         int alive = 0;
